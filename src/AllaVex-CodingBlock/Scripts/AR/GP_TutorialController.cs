@@ -108,7 +108,8 @@ namespace Allavex.CodingBlock
 
         private void Exit()
         {
-            
+            string targetScene = GP_ProgramManager.Instance.name_BeforeScene;
+            GP_ProgramManager.Instance.Set_LoadScene(string.IsNullOrEmpty(targetScene) ? "Lobby" : targetScene);
         }
 
         private void DeviceManagerShow()

@@ -52,7 +52,7 @@ namespace Allavex.CodingBlock
             _popup.Show(des, text, callback);
         }
 
-        public void Set_Fade(bool isIn, UnityAction act)
+        public void Set_Fade(bool isIn, UnityAction act = null)
         {
             if (isIn)
             {

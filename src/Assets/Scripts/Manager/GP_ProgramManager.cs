@@ -116,6 +116,7 @@ namespace Allavex.CodingBlock
             {
                 Func_ActionChecker(act_SceneReloading, out act_SceneReloading);
             }
+            act_SceneReloading?.Invoke();
 
             if (string.IsNullOrEmpty(sceneName))
             {

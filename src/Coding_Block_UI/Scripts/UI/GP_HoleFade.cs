@@ -17,7 +17,7 @@ namespace Allavex
         /// 홀로그램 페이드 인아웃
         /// </summary>
         /// <param name="isIn">맞으면 인, 아니면 아웃</param>
-        public void Set_Fade(bool isIn, UnityEngine.Events.UnityAction act)
+        public void Set_Fade(bool isIn, UnityEngine.Events.UnityAction act = null)
         {
             group_Fade.gameObject.SetActive(true);
             if (seq_Fade != null)

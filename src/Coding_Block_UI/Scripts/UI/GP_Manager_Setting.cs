@@ -132,7 +132,7 @@ namespace Allavex
                 }
                 else if (Application.systemLanguage == SystemLanguage.Japanese)
                 {
-                    language = 2;
+                    language = 3;
                 }
                 else
                 {

@@ -34,11 +34,15 @@ namespace Allavex.CodingBlock
         private void NextDescription()
         {
             Init();
+            index = (index + 1) % desTexts.Length;
+            desTexts[index].gameObject.SetActive(true);
+            missionImages[index].gameObject.SetActive(true);
         }
 
         private void Close()
         {
             Init();
+            index = 0;
             desTexts[0].gameObject.SetActive(true);
             missionImages[0].gameObject.SetActive(true);
             gameObject.SetActive(false);

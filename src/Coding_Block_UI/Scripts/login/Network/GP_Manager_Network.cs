@@ -320,7 +320,7 @@ namespace Allavex
             }
         }
 
-        public void Set_ClearState(string nowStage, UnityEngine.Events.UnityAction act)
+        public void Set_ClearState(string nowStage, UnityEngine.Events.UnityAction act = null)
         {
             StartCoroutine(Func_ClearDataUpload(nowStage, act));
         }

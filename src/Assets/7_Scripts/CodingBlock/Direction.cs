@@ -1,0 +1,10 @@
+namespace Allavex.CodingBlock
+{
+    public enum Direction
+    {
+        Front,
+        Right,
+        Back,
+        Left,
+    }
+}

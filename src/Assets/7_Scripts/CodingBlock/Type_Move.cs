@@ -1,0 +1,8 @@
+namespace Allavex.CodingBlock
+{
+    public enum Type_Move
+    {
+        Walk,
+        Run,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Allavex
+{
+    public enum Type_Block
+    {
+        Start,
+        Move,
+        Left,
+        Right,
+        Check,
+    }
+}
