@@ -5,7 +5,6 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None,
         Enter,
         Tab,
         NumpadEnter

@@ -46,7 +46,11 @@ namespace UnityEngine
         }
 
         /// <summary>Host call (a project's layer settings): names a layer; null clears it.</summary>
-        public static void SetLayerName(int layer, string layerName) => layers[layer] = layerName;
+        public static void SetLayerName(int layer, string layerName)
+        {
+            Physics.Hook();
+            layers[layer] = layerName;
+        }
 
         /// <summary>Unity's built-in layers and the user layers the stages use.</summary>
         internal static void ResetLayers()

@@ -19,7 +19,6 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public TMP_Text textComponent;
-        public int characterCount;
     }
 
     public class TMP_Text : MaskableGraphic
@@ -91,7 +90,6 @@ namespace TMPro
                 {
                     s_Dirty.Remove(t);
                     t.textInfo.textComponent = t;
-                    t.textInfo.characterCount = t.m_text.Length;
                     t.OnPreRenderText?.Invoke(t.textInfo);
                 }
             }

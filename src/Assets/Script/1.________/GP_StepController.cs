@@ -179,13 +179,17 @@ namespace Allavex.CodingBlock
         //인게임 버튼 결과값 판단
         private void GoToRetry()
         {
+            GP_ProgramManager.Instance.Set_LoadScene(SceneManager.GetActiveScene().name);
         }
         private void GoToNext()
         {
+            string[] _names = GP_ProgramManager.Instance.name_Scenes;
+            GP_ProgramManager.Instance.Set_LoadScene(_names[System.Array.IndexOf(_names, SceneManager.GetActiveScene().name) + 1]);
         }
 
         private void GoToMain()
         {
+            GP_ProgramManager.Instance.Set_LoadScene("Lobby");
         }
         #endregion
 

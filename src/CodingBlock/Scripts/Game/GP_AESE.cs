@@ -56,7 +56,7 @@ namespace Allavex
                 using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                 {
                     byte[] temp = new byte[source.Length];
-                    int length = cryptoStream.Read(temp, 0, temp.Length);
+                    int length = cryptoStream.ReadAtLeast(temp, temp.Length, false);
                     decrypted = Encoding.UTF8.GetString(temp, 0, length);
                 }
             }
