@@ -146,9 +146,11 @@ namespace CodingBlock.Example
                 l.Buttons[name] = Button(canvas, name);
                 Engine.SetField(l.Lobby, "btn_" + name, l.Buttons[name]);
             }
+            var view = new[] { new Sprite(), new Sprite() };
+            l.Buttons["ViewPW"].image.sprite = view[0];
             Set(l.Lobby, ("key_Sound", new[] { "BGM_Lobby" }), ("ipf_ID", l.Id), ("ipf_PW", l.Pw),
                 ("tog_RemID", Comp<Toggle>("RemID", canvas)), ("tog_RemPW", Comp<Toggle>("RemPW", canvas)),
-                ("spr_ViewPW", new[] { new Sprite(), new Sprite() }), ("group_LoginPopup", l.Login),
+                ("spr_ViewPW", view), ("group_LoginPopup", l.Login),
                 ("rt_Background", Comp<RectTransform>("Background", canvas)), ("rt_LoginCanv", (RectTransform)canvas),
                 ("group_SelectContent", l.Select), ("group_TutoSelect", l.Tuto));
             if (withVersionCheck)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using Allavex;
 using Allavex.CodingBlock;
+using CodingBlock.Example;
 using CodingBlock.Platform;
 using TMPro;
 using UnityEngine;
@@ -43,26 +44,8 @@ namespace CodingBlock.Tests
         void StartLobby(bool loggedIn)
         {
             StartManagers("Lobby", loggedIn);
-            var canvas = Comp<Canvas>("LobbyCanvas").transform;
-            ((RectTransform)canvas).sizeDelta = new Vector2(1920, 1080);
-            login = Comp<CanvasGroup>("Login", canvas);
-            select = Comp<CanvasGroup>("SelectContent", canvas);
-            tuto = Comp<CanvasGroup>("TutoSelect", canvas);
-            select.gameObject.SetActive(false);
-            tuto.gameObject.SetActive(false);
-            id = Comp<TMP_InputField>("ID", login.transform);
-            pw = Comp<TMP_InputField>("PW", login.transform);
-            var go = Obj("Lobby", null, false);
-            lobby = go.AddComponent<GP_Manager_Lobby>();
-            btn = new[] { "Login", "ViewPW", "SignUp", "FindID", "FindPW", "Quit", "LogOut", "Tutorial", "ReturnLobby", "Tuto1", "Tuto2" }
-                .ToDictionary(f => f, f => Button(canvas, f));
-            foreach (var b in btn) Engine.SetField(lobby, "btn_" + b.Key, b.Value);
-            Set(lobby, ("key_Sound", new[] { "BGM_Lobby" }), ("ipf_ID", id), ("ipf_PW", pw),
-                ("tog_RemID", Comp<Toggle>("RemID", canvas)), ("tog_RemPW", Comp<Toggle>("RemPW", canvas)),
-                ("spr_ViewPW", new[] { new Sprite(), new Sprite() }), ("group_LoginPopup", login),
-                ("rt_Background", Comp<RectTransform>("Background", canvas)), ("rt_LoginCanv", (RectTransform)canvas),
-                ("group_SelectContent", select), ("group_TutoSelect", tuto));
-            go.SetActive(true);
+            var l = Scenes.Lobby(false);
+            (lobby, login, select, tuto, id, pw, btn) = (l.Lobby, l.Login, l.Select, l.Tuto, l.Id, l.Pw, l.Buttons);
             lobby.Set_Start();
             Engine.Wait(1f);
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Allavex;
 using Allavex.CodingBlock;
+using CodingBlock.Example;
 using CodingBlock.Platform;
 using TMPro;
 using UnityEngine;
@@ -43,29 +44,10 @@ namespace CodingBlock.Tests
         /// <summary>The lobby scene's login form, wired as the scene holds it (not started).</summary>
         void BuildLobby()
         {
-            var canvas = Comp<Canvas>("LobbyCanvas").transform;
-            login = Comp<CanvasGroup>("Login", canvas);
-            select = Comp<CanvasGroup>("SelectContent", canvas);
-            select.gameObject.SetActive(false);
-            id = Comp<TMP_InputField>("ID", login.transform);
-            pw = Comp<TMP_InputField>("PW", login.transform);
-            sprView = new[] { new Sprite(), new Sprite() };
-            var go = Obj("Lobby", null, false);
-            lobby = go.AddComponent<GP_Manager_Lobby>();
-            Set(lobby, ("key_Sound", new[] { "BGM_Lobby" }), ("ipf_ID", id), ("ipf_PW", pw), ("spr_ViewPW", sprView),
-                ("tog_RemID", Comp<Toggle>("RemID", login.transform)), ("tog_RemPW", Comp<Toggle>("RemPW", login.transform)),
-                ("group_LoginPopup", login), ("rt_Background", Comp<RectTransform>("Background", canvas)),
-                ("rt_LoginCanv", (RectTransform)canvas), ("group_SelectContent", select),
-                ("group_TutoSelect", Comp<CanvasGroup>("TutoSelect", canvas)));
-            foreach (var f in new[] { "btn_Login", "btn_ViewPW", "btn_SignUp", "btn_FindID", "btn_FindPW", "btn_Quit",
-                "btn_LogOut", "btn_Tutorial", "btn_ReturnLobby", "btn_Tuto1", "btn_Tuto2" })
-            {
-                Engine.SetField(lobby, f, Button(canvas, f));
-            }
-            btnLogin = Engine.GetField<Button>(lobby, "btn_Login");
-            btnView = Engine.GetField<Button>(lobby, "btn_ViewPW");
-            btnView.image.sprite = sprView[0];
-            go.SetActive(true);
+            var l = Scenes.Lobby(false);
+            (lobby, login, select, id, pw) = (l.Lobby, l.Login, l.Select, l.Id, l.Pw);
+            (btnLogin, btnView) = (l.Buttons["Login"], l.Buttons["ViewPW"]);
+            sprView = Engine.GetField<Sprite[]>(lobby, "spr_ViewPW");
         }
 
         static bool LobbyStarted() =>

@@ -85,14 +85,17 @@ namespace CodingBlock.Tests
             Await(w.Character.MoveAsync(1));
             Assert.True(ui.Catch.isPlaying);
             w.Character.CheckMission();
+            Engine.RealTime = false;
             Engine.Step();
             Assert.True(bubbles[1].activeSelf);
             Assert.True(Engine.RunUntil(() => !bubbles[1].activeSelf, 8f));
             Engine.Step();
+            Engine.RealTime = true;
             Assert.Equal((Vector3.zero, Direction.Front), (w.Position, w.Character.CurrentDirection));
 
             Await(w.Character.MoveAsync(2));
             Assert.True(Engine.RunUntil(() => bubbles[0].activeSelf, 3f));
+            Engine.RealTime = false;
             Assert.Equal(0, next);
             Assert.True(Engine.RunUntil(() => next == 1, 8f));
             Assert.False(bubbles[0].activeSelf);
