@@ -1,7 +1,6 @@
 // Stand-in for Unity's player services: Time, Application, PlayerPrefs (kept in a file), Debug, scenes, attributes.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text.Json;
 

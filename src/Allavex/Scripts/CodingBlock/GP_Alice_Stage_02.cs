@@ -274,6 +274,7 @@ namespace Allavex.CodingBlock
                     {
                         GP_ProgramManager.Instance.IsEvent = true;
                         isMiddleStart = false;
+                        StartCoroutine(Func_PhaseWait(1));
                     }
                     break;
                 case Phase.DetectCake:

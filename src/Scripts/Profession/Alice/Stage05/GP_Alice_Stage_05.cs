@@ -134,6 +134,14 @@ namespace Allavex.CodingBlock
                 });
             }
 
+            //singleScene일 시 처리
+            if (GP_ProgramManager.Instance.info_Play != null)
+            {
+                step_Start = GP_ProgramManager.Instance.info_Play.step;
+                
+                GP_ProgramManager.Instance.info_Play = null;
+            }
+
             if (step_Start == Step.Step1)
             {
                 //시작 위치
@@ -157,14 +165,6 @@ namespace Allavex.CodingBlock
                     {
                         list_StageOBJ[i].list_OffTarget[j].SetActive(false);
                     }
-                }
-
-                //singleScene일 시 처리
-                if (GP_ProgramManager.Instance.info_Play != null)
-                {
-                    step_Start = GP_ProgramManager.Instance.info_Play.step;
-                    
-                    GP_ProgramManager.Instance.info_Play = null;
                 }
 
                 Set_SkipSoldierPos((int)step_Start);
