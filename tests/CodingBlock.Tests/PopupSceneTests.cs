@@ -151,11 +151,14 @@ namespace CodingBlock.Tests
             step.Set_UpdateEvent(Up);
             step.Set_UpdateEvent(Up);
             step.Set_FixedUpdateEvent(Fixed);
+            var sceneHooks = TestScene.Comp<GP_Manager_Scene>("SceneHooks");
+            sceneHooks.Set_Update(Fixed);
             Engine.Step(3);
             step.Func_RemoveUpdate(Up);
             step.Func_RemoveFixedUpdate(Fixed);
+            sceneHooks.Func_Update(Fixed);
             Engine.Step(3);
-            Assert.Equal((3, 3), (updates, fixedUpdates));
+            Assert.Equal((3, 6), (updates, fixedUpdates));
 
             var fishTarget = TestScene.Obj("Target");
             fishTarget.transform.position = new Vector3(4, 0, 0);
@@ -166,6 +169,26 @@ namespace CodingBlock.Tests
             group.gameObject.SetActive(true);
             Engine.Wait(2f);
             Assert.True(Vector3.Distance(fish.position, fishTarget.transform.position) < 0.1f);
+        }
+
+        [Fact]
+        public void MoveDecoSendsItsDecorationsAcrossTheScreenAndReusesThem()
+        {
+            TestScene.Comp<GP_StepController>("Step");
+            var bowl = TestScene.Obj("Fishbowl").transform;
+            var deco = TestScene.Set(TestScene.Obj("Deco", null, false).AddComponent<GP_MoveDeco>(), ("fishbowl", bowl),
+                ("obj_Deco", new[] { TestScene.Obj("Bubble", TestScene.Obj("Prefabs", null, false).transform) }), ("distance", 10f), ("maximum", 2),
+                ("speed", new Type_Range { min = 0.5f, max = 0.6f }), ("scale", new Type_Range { min = 1f, max = 1f }));
+            deco.gameObject.SetActive(true);
+            Engine.Wait(0.5f);
+            var first = bowl.GetChild(0);
+            var from = first.position;
+            Engine.Wait(0.2f);
+            Assert.NotEqual(from, first.position);
+            Engine.Wait(3f);
+            Assert.Equal(2, bowl.childCount);
+            Assert.True(bowl.GetChild(0).gameObject.activeSelf || bowl.GetChild(1).gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]
