@@ -24,10 +24,14 @@ namespace DG.Tweening
 
         public static Sequence Sequence() => new Sequence();
 
-        public static Tweener To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration)
+        public static Tweener To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration) =>
+            Float(null, () => getter(), x => setter(x), endValue, duration);
+
+        /// <summary>A tween of one float of a target, from its value when the tween starts to endValue.</summary>
+        internal static Tweener Float(UnityEngine.Object target, Func<float> get, Action<float> set, float endValue, float duration)
         {
             float start = 0f;
-            return new Tweener(null, duration, () => start = getter(), k => setter(start + (endValue - start) * k));
+            return new Tweener(target, duration, () => start = get(), k => set(start + (endValue - start) * k));
         }
 
         public static int KillAll(bool complete = false)

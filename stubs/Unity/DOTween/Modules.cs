@@ -6,22 +6,16 @@ namespace DG.Tweening
 {
     public static class DOTweenModuleUI
     {
-        public static Tweener DOFade(this CanvasGroup target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.alpha, k => target.alpha = s + (endValue - s) * k);
-        }
+        public static Tweener DOFade(this CanvasGroup target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.alpha, x => target.alpha = x, endValue, duration);
 
-        public static Tweener DOFade(this Image target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.color.a, k =>
+        public static Tweener DOFade(this Image target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.color.a, x =>
             {
                 Color c = target.color;
-                c.a = s + (endValue - s) * k;
+                c.a = x;
                 target.color = c;
-            });
-        }
+            }, endValue, duration);
 
         public static Tweener DOColor(this Image target, Color endValue, float duration)
         {
@@ -36,31 +30,16 @@ namespace DG.Tweening
                 k => target.anchoredPosition = ShortcutExtensions.Snap(s + (endValue - s) * k, snapping));
         }
 
-        public static Tweener DOAnchorPosX(this RectTransform target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.anchoredPosition.x, k =>
-            {
-                Vector2 p = target.anchoredPosition;
-                p.x = s + (endValue - s) * k;
-                target.anchoredPosition = p;
-            });
-        }
+        public static Tweener DOAnchorPosX(this RectTransform target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.anchoredPosition.x, x => target.anchoredPosition = new Vector2(x, target.anchoredPosition.y), endValue, duration);
 
-        public static Tweener DOValue(this Slider target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.value, k => target.value = s + (endValue - s) * k);
-        }
+        public static Tweener DOValue(this Slider target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.value, x => target.value = x, endValue, duration);
     }
 
     public static class DOTweenModuleAudio
     {
-        public static Tweener DOFade(this AudioSource target, float endValue, float duration)
-        {
-            float end = Mathf.Clamp01(endValue);
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.volume, k => target.volume = s + (end - s) * k);
-        }
+        public static Tweener DOFade(this AudioSource target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.volume, x => target.volume = x, Mathf.Clamp01(endValue), duration);
     }
 }

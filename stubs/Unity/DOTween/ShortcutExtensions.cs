@@ -21,16 +21,13 @@ namespace DG.Tweening
             return new Tweener(target, duration, () => s = target.localPosition, k => target.localPosition = s + (endValue - s) * k);
         }
 
-        public static Tweener DOLocalMoveY(this Transform target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.localPosition.y, k =>
+        public static Tweener DOLocalMoveY(this Transform target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.localPosition.y, y =>
             {
                 Vector3 p = target.localPosition;
-                p.y = s + (endValue - s) * k;
+                p.y = y;
                 target.localPosition = p;
-            });
-        }
+            }, endValue, duration);
 
         public static Tweener DOScale(this Transform target, Vector3 endValue, float duration)
         {
@@ -41,16 +38,13 @@ namespace DG.Tweening
         public static Tweener DOScale(this Transform target, float endValue, float duration) =>
             target.DOScale(new Vector3(endValue, endValue, endValue), duration);
 
-        public static Tweener DOScaleX(this Transform target, float endValue, float duration)
-        {
-            float s = 0f;
-            return new Tweener(target, duration, () => s = target.localScale.x, k =>
+        public static Tweener DOScaleX(this Transform target, float endValue, float duration) =>
+            DOTween.Float(target, () => target.localScale.x, x =>
             {
                 Vector3 v = target.localScale;
-                v.x = s + (endValue - s) * k;
+                v.x = x;
                 target.localScale = v;
-            });
-        }
+            }, endValue, duration);
 
         public static Tweener DORotate(this Transform target, Vector3 endValue, float duration, RotateMode mode = RotateMode.Fast) =>
             Rotate(target, false, endValue, duration, mode);
