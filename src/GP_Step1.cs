@@ -15,6 +15,7 @@ namespace Allavex.CodingBlock
             IsPortConnect();
             GP_CharacterManager.Instance.DestinationReached += MissionCheck;
             GP_CharacterManager.Instance.itemReached += ItemCheck;
+            GP_CharacterManager.Instance.MissionFailed += MissionFail;
 
             HintButton.onClick.AddListener(() => {
                 Hint.gameObject.SetActive(true);
@@ -30,6 +31,7 @@ namespace Allavex.CodingBlock
         {
             GP_CharacterManager.Instance.DestinationReached -= MissionCheck;
             GP_CharacterManager.Instance.itemReached -= ItemCheck;
+            GP_CharacterManager.Instance.MissionFailed -= MissionFail;
 
             HintButton.onClick.RemoveAllListeners();
             RetryButton.onClick.RemoveAllListeners();

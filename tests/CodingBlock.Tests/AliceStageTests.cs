@@ -133,7 +133,7 @@ namespace CodingBlock.Tests
             Flag(0, 2);
             cams = P(V(0f, 0f, 5f), V(1f, 0f, 5f), V(2f, 0f, 5f), V(3f, 0f, 5f));
             rabbit = TestScene.Obj("RabbitRoot").transform;
-            return StageWorld.Stage<GP_Alice_Stage_01>(ui, w, ("step_Start", start), ("enStage", Stage.Stage3),
+            return StageWorld.Stage<GP_Alice_Stage_01>(ui, w, ("step_Start", start), ("enStage", Stage.Stage1),
                 ("group_Talk", StageWorld.Talks(1, 2, 1, 1, 1)), ("obj_StepChecker", flags), ("obj_Lines", Lines(3)), ("pos_Cam", cams),
                 ("pos_Start", P(V(4f, 2f), V(2f, 2f))), ("cell_StartPoint", new[] { w.Blocks[(4, 0)], w.Blocks[(4, 2)], w.Blocks[(2, 2)] }),
                 ("anim_Rabbit", TestScene.Comp<Animator>("Rabbit", rabbit)), ("anim_Player", w.Anim), ("ps_RabbitStep", Comp<ParticleSystem>()),
@@ -208,17 +208,19 @@ namespace CodingBlock.Tests
 
         GP_Alice_Stage_02 Alice02(Step start, out GameObject cakeFlag, out Transform cake, out Transform juice)
         {
-            Build(1, 9, V(0f, 0f));
-            cakeFlag = Flag(0, 2);
-            Flag(0, 8);
+            // The cake three cells right of the exit flag, the juice three cells in front of it: the stage's own turns
+            // (left after the cake, left at the exit) face Alice each way.
+            Build(4, 6, V(3f, 3f));
+            cakeFlag = Flag(3, 5);
+            Flag(0, 2);
             cake = TestScene.Obj("Cake").transform;
             juice = TestScene.Obj("Juice").transform;
-            return StageWorld.Stage<GP_Alice_Stage_02>(ui, w, ("step_Start", start), ("enStage", Stage.Stage4),
+            return StageWorld.Stage<GP_Alice_Stage_02>(ui, w, ("step_Start", start), ("enStage", Stage.Stage2),
                 ("group_Talk", StageWorld.Talks(1, 1, 1, 1)), ("obj_StepChecker", new[] { cakeFlag }), ("obj_Lines", Lines(3)),
                 ("obj_Steps", new List<StepOBJ> { new StepOBJ { arr_OBJ = new[] { Flag(0, 5, false) } } }),
-                ("pos_Cam", P(V(0f, 0f, 5f), V(1f, 0f, 5f))), ("pos_Start", P(V(0f, 2f), V(0f, 5f))),
-                ("cell_StartPoint", new[] { w.Blocks[(0, 0)], w.Blocks[(0, 2)], w.Blocks[(0, 5)] }), ("trs_Cake", cake), ("trs_Juice", juice),
-                ("anim_Player", w.Anim), ("group_Blocks", new[] { Comp<GP_BlockGroup>() }), ("pos_Exit", P(V(0f, 9f))[0]),
+                ("pos_Cam", P(V(0f, 0f, 5f), V(1f, 0f, 5f))), ("pos_Start", P(V(3f, 5f), V(0f, 5f))),
+                ("cell_StartPoint", new[] { w.Blocks[(3, 3)], w.Blocks[(3, 5)], w.Blocks[(0, 5)] }), ("trs_Cake", cake), ("trs_Juice", juice),
+                ("anim_Player", w.Anim), ("group_Blocks", new[] { Comp<GP_BlockGroup>() }), ("pos_Exit", P(V(0f, -1f))[0]),
                 ("ps_AliceSteps", new[] { Comp<ParticleSystem>(), Comp<ParticleSystem>() }));
         }
 
@@ -237,13 +239,12 @@ namespace CodingBlock.Tests
             Assert.True(Engine.RunUntil(() => !GP_ProgramManager.Instance.IsEvent, 5f));
             Assert.Equal(Vector3.one * 9f, w.Anim.transform.localScale);
 
-            // Giant steps are three cells long.
-            Turn(Direction.Right);
+            // Giant steps are three cells long. The exit lights the third stage's image.
             Move(1);
             Assert.Equal(V(0f, 5f), w.Position);
             Assert.Equal("Talk3_0", Talk());
-            Assert.Equal((Direction.Left, 1, true), (w.Character.CurrentDirection, Uploads(), ui.LoadStage[1].interactable));
-            Turn(Direction.Right);
+            Assert.Equal((Direction.Back, 1, true), (w.Character.CurrentDirection, Uploads(), ui.LoadStage[1].interactable));
+            Assert.Equal((ui.On[2], 2f), (ui.StageImages[2].sprite, ui.Slider.value));
             Move(1);
             Assert.True(Engine.RunUntil(() => !juice.gameObject.activeSelf, 5f));
             Assert.True(Engine.RunUntil(() => w.Anim.transform.localScale == Vector3.one * 3f, 2f));
@@ -253,12 +254,12 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Stage02_StartsAtStep2FromInfoPlay_AndAtStep3FromTheThirdStageButton()
+        public void Stage02_StartsAtStep2FromInfoPlay_AndAtStep3FromTheThirdStageButton_WithTheFreshRunsHeading()
         {
             Alice02(Step.Start, out var cakeFlag, out _, out _);
             GP_ProgramManager.Instance.info_Play = new Info_PlayStage { step = Step.Step2 };
             Engine.Step();
-            Assert.Equal((false, V(0f, 2f)), (cakeFlag.activeSelf, w.Position));
+            Assert.Equal((false, V(3f, 5f)), (cakeFlag.activeSelf, w.Position));
             StageWorld.ClosePort(ui);
             Assert.Equal("Talk2_0", Opens());
             Retry("Alice_Stage_02_Basement", Step.Step2);
@@ -269,7 +270,7 @@ namespace CodingBlock.Tests
             Assert.False(cake.gameObject.activeSelf);
             StageWorld.ClosePort(ui);
             Assert.Equal("Talk3_0", Opens());
-            Assert.Equal((Direction.Right, 0), (w.Character.CurrentDirection, Uploads()));
+            Assert.Equal((Direction.Back, 0), (w.Character.CurrentDirection, Uploads()));
             Hint();
             StageButton();
             Assert.Empty(Engine.Exceptions);
@@ -286,7 +287,7 @@ namespace CodingBlock.Tests
             Flag(1, 2);
             hintEng = TestScene.Obj("HintEng", null, false);
             soldier = UnityEngine.Object.Instantiate(ui.Bubbles[0], ui.Bubbles[0].transform.parent); // the soldier's own bubble
-            return StageWorld.Stage<GP_Alice_Stage_04>(ui, w, ("step_Start", start), ("enStage", Stage.Stage5),
+            return StageWorld.Stage<GP_Alice_Stage_04>(ui, w, ("step_Start", start), ("enStage", Stage.Stage4),
                 ("group_Talk", StageWorld.Talks(1, 1, 1, 1)), ("group_SmallTalk", StageWorld.Talks(2, 1)), ("obj_StepChecker", new[] { Flag(4, 2) }),
                 ("obj_Lines", Lines(2)), ("pos_Cam", P(V(0f, 0f, 5f), V(1f, 0f, 5f), V(2f, 0f, 5f))), ("pos_Start", P(V(4f, 2f))),
                 ("cell_StartPoint", new[] { w.Blocks[(4, 0)], w.Blocks[(4, 2)] }), ("img_LightFade", Comp<UnityEngine.UI.Image>()),
@@ -305,7 +306,7 @@ namespace CodingBlock.Tests
         {
             Alice04(Step.Start, out var traps, out _, out _);
             Engine.Step();
-            Assert.Equal(ui.On[2], ui.StageImages[2].sprite);
+            Assert.Equal(ui.On[3], ui.StageImages[3].sprite);
             Assert.Equal("Talk0_0", Talk());
             Assert.Equal("Talk1_0", Talk());
             StageWorld.ClosePort(ui);
@@ -325,14 +326,14 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Stage04_StartsAtStep2_AnUnworkedFlowerFailsTheSoldierCheck_AndPutsAliceBack()
+        public void Stage04_StartsAtStep2WithTheFreshRunsHeading_AnUnworkedFlowerFailsTheSoldierCheck_AndPutsAliceBack()
         {
             Alice04(Step.Step2, out var traps, out var hintEng, out var soldier);
             Engine.Step();
+            Assert.Equal(Direction.Left, w.Character.CurrentDirection);
             StageWorld.ClosePort(ui);
             Assert.Equal("Talk2_0", Talk());
             Packet(Command_Type.CT_EndStep);
-            Packet(Command_Type.CT_CAR_LEFTROLL);
             Walk(true);
             Walk(false);
             Walk(false);
@@ -378,7 +379,7 @@ namespace CodingBlock.Tests
             cams = P(Enumerable.Range(0, 5).Select(i => V(i, 0f, 5f)).ToArray());
             var flamingo = TestScene.Obj("Flamingo", null, false).transform;
             var nextBlocks = new[] { StageWorld.Line(V(1f, 4f), V(2f, 4f)).transform, StageWorld.Line(V(3f, 4f), V(4f, 4f)).transform };
-            return StageWorld.Stage<GP_Alice_Stage_05>(ui, w, ("step_Start", start), ("enStage", Stage.Stage6),
+            return StageWorld.Stage<GP_Alice_Stage_05>(ui, w, ("step_Start", start), ("enStage", Stage.Stage5),
                 ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)), ("group_SmallTalk", StageWorld.Talks(1, 1, 1)), ("obj_Lines", Lines(4)),
                 ("pos_Cam", cams), ("pos_Start", P(V(0f, 0f), V(0f, 2f), V(2f, 2f), V(4f, 2f))), ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }),
                 ("list_StageOBJ", new List<List_StageOBJControl> { OnOff(flags[1], flags[0]), OnOff(flags[2]), OnOff(flags[3]) }),
@@ -394,7 +395,7 @@ namespace CodingBlock.Tests
         {
             var stage = Alice05(Step.Start, out var flags, out var soldier, out var cams);
             Engine.Step();
-            Assert.Equal(ui.On[3], ui.StageImages[3].sprite);
+            Assert.Equal(ui.On[4], ui.StageImages[4].sprite);
             Assert.Equal("Talk0_0", Talk());
             StageWorld.ClosePort(ui);
             Move(2);
@@ -418,7 +419,7 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Stage05_StartsAtStep2FromInfoPlay_AndAtStep4()
+        public void Stage05_StartsAtStep2FromInfoPlay_AndAtStep4_WithTheFreshRunsHeadings()
         {
             Alice05(Step.Start, out var flags, out var soldier, out var cams);
             GP_ProgramManager.Instance.info_Play = new Info_PlayStage { step = Step.Step2 };
@@ -432,7 +433,7 @@ namespace CodingBlock.Tests
             Alice05(Step.step4, out flags, out soldier, out cams);
             Engine.Step(2);
             Assert.Equal((false, true, V(8f, 1f)), (flags[2].activeSelf, flags[3].activeSelf, soldier.transform.GetChild(0).position));
-            Assert.Equal(cams[2].position, ui.Cam.position);
+            Assert.Equal((cams[2].position, Direction.Back), (ui.Cam.position, w.Character.CurrentDirection));
             StageWorld.ClosePort(ui);
             Assert.Equal("Talk4_0", Opens());
             Hint();
@@ -455,7 +456,7 @@ namespace CodingBlock.Tests
         static T[] Many<T>(int n) where T : Component => Enumerable.Range(0, n).Select(i => Comp<T>(typeof(T).Name + i)).ToArray();
 
         [Fact]
-        public void Stage06_TheQueenCatchesAliceOnce_SheEscapesToTheVideoAndTheClearPopup()
+        public void Stage06_TheQueenCatchesAliceOnce_SheEscapesToTheVideoAndTheClearPopup_RestartStartsStage01()
         {
             Build(1, 3, V(0f, 0f));
             Flag(0, 2);
@@ -473,14 +474,14 @@ namespace CodingBlock.Tests
             UnityEngine.UI.Slider alice = Slider(5f), queen = Slider(3f);
             var hearts = Many<UnityEngine.UI.Image>(3);
             var clearCam = P(V(9f, 9f))[0];
-            StageWorld.Stage<GP_Alice_Stage_06>(ui, w, ("enStage", Stage.Stage7), ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)),
+            StageWorld.Stage<GP_Alice_Stage_06>(ui, w, ("enStage", Stage.Stage6), ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)),
                 ("group_SmallTalk", StageWorld.Talks(1, 1)), ("slider_Alice", alice), ("slider_HQ", queen), ("group_Progress", Comp<CanvasGroup>()),
                 ("trs_NextBlock", P(Enumerable.Range(0, 10).Select(i => V(0f, i)).ToArray())), ("path", P(Enumerable.Range(0, 8).Select(i => V(0f, i - 5)).ToArray())),
                 ("anim_HQ", Comp<Animator>("HeartQueen")), ("aliceCamFlag", new[] { 6f }), ("pos_Cam", P(V(5f, 5f))), ("img_Heart", hearts),
                 ("m_Video", end), ("group_Clear", Comp<CanvasGroup>()), ("group_ClearBubble", Many<CanvasGroup>(3)), ("pos_ClearCam", clearCam),
                 ("img_WhiteBack", Comp<UnityEngine.UI.Image>()), ("popup_Clear", popup), ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }));
             Engine.Step();
-            Assert.Equal(ui.On[4], ui.StageImages[4].sprite);
+            Assert.Equal(ui.On[5], ui.StageImages[5].sprite);
             Assert.Equal("Talk0_0", Talk());
             StageWorld.ClosePort(ui);
             Assert.True(ui.Fairy.gameObject.activeSelf);
@@ -496,8 +497,17 @@ namespace CodingBlock.Tests
             Assert.True(Engine.RunUntil(() => popupGroup.gameObject.activeSelf, 30f));
             Assert.Equal((true, false, clearCam.position), (ui.Success.activeSelf, ui.Slider.gameObject.activeSelf, ui.Cam.position));
             Assert.Equal(1, Uploads());
-            quit.onClick.Invoke();
-            Loads("Lobby");
+
+            // Restart goes back to stage 01 with the progress that the platform gives back, and stage 01 starts.
+            restart.onClick.Invoke();
+            Loads("Alice_Stage_01_Forest");
+            int cleared = GP_ProgramManager.Instance.startStageNum;
+            Assert.Equal(5, cleared);
+            Alice01(Step.Start, out _, out _, out _);
+            GP_ProgramManager.Instance.startStageNum = cleared;
+            Engine.Step();
+            Assert.Equal((ui.On[0], ui.Normal[5]), (ui.StageImages[0].sprite, ui.StageImages[5].sprite));
+            Assert.Equal("Talk0_0", Opens());
             Assert.Empty(Engine.Exceptions);
         }
 

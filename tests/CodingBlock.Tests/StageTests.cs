@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Allavex.CodingBlock;
 using UnityEngine;
@@ -30,17 +29,21 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Step1_GoalShowsTheSuccessPopup_NextRetryAndMainLoadTheirScenes()
+        public void Step1_CheckOffTheGoalShowsTheFailPopup_GoalTheSuccessPopup_NextRetryAndMainLoadTheirScenes()
         {
             var w = CharacterWorld.Build(1, 3, false);
             var ui = StageWorld.Build();
             w.Managers.Program.name_Scenes = new[] { "Lobby", "Stage", "Stage2" };
-            var step = StageWorld.Stage<GP_Step1>(ui, w);
+            StageWorld.Stage<GP_Step1>(ui, w);
             CharacterWorld.Put("Item", 0, 1);
             CharacterWorld.Put("Destination", 0, 2);
             Engine.RealTime = true;
             Engine.Step(2);
 
+            // A check block off the goal brings up the base fail popup (retry, main); twice, to press both of its buttons.
+            w.Character.CheckMission();
+            w.Character.CheckMission();
+            Engine.Step();
             Await(w.Character.MoveAsync(2));
             Assert.True(ui.Catch.isPlaying);
             Assert.True(Engine.RunUntil(() => TestScene.PopupKey() == "미션 성공!", 3f));
@@ -48,11 +51,6 @@ namespace CodingBlock.Tests
             ui.HintButton.onClick.Invoke();
             Assert.True(ui.Hint.gameObject.activeSelf);
 
-            // The base fail popup (retry, main) beside it: no stage of this kind raises it, so it is called as MissionResult would.
-            var fail = typeof(GP_StepController).GetMethod("MissionFail", BindingFlags.Instance | BindingFlags.NonPublic);
-            fail.Invoke(step, null);
-            fail.Invoke(step, null);
-            Engine.Step();
             var popups = TestScene.Popups();
             string KeyOf(GP_PopupController p) => Engine.GetField<string>(p.GetComponentInChildren<Allavex.GP_TextSetter_TMP>(), "key");
             GP_PopupController Key(string key) => popups.First(p => p && KeyOf(p) == key);
@@ -114,7 +112,7 @@ namespace CodingBlock.Tests
                 CharacterWorld.Put("Item", 0, 1);
                 CharacterWorld.Put("Destination", 0, 3);
                 var cams = StageWorld.Points(Vector3.zero, Vector3.one, new Vector3(0f, 5f, -3f));
-                var sample = StageWorld.Stage<GP_Stage_Sample>(ui, w, ("step_Start", start), ("enStage", Stage.Stage3),
+                var sample = StageWorld.Stage<GP_Stage_Sample>(ui, w, ("step_Start", start), ("enStage", Stage.Stage1),
                     ("pos_Start", StageWorld.Points(new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f))), ("pos_Cam", cams),
                     ("obj_StepChecker", checkers), ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }));
                 Engine.RealTime = true;
@@ -205,7 +203,7 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Mermaid_Step2AndStep3StartsBeginAtTheirStepsTalk()
+        public void Mermaid_Step2AndStep3StartsBeginAtTheirStepsTalk_Step3WithTheFreshRunsHeading()
         {
             foreach (var (start, talk) in new[] { (Step.Step2, "Talk1_0"), (Step.Step3, "Talk3_0") })
             {
@@ -220,6 +218,12 @@ namespace CodingBlock.Tests
                 StageWorld.ClosePort(ui);
                 Assert.Equal(talk, StageWorld.TalkThrough(ui).First());
                 Assert.Empty(TestScene.Popups());
+                if (start == Step.Step3)
+                {
+                    // The fresh run faces Back here, so Talk_04's right turn leaves the mermaid facing Left.
+                    Assert.True(Engine.RunUntil(() => flags[2].activeSelf, 5f));
+                    Assert.Equal(Direction.Left, w.Character.CurrentDirection);
+                }
             }
             Assert.Empty(Engine.Exceptions);
         }

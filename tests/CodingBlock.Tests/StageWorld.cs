@@ -94,7 +94,7 @@ namespace CodingBlock.Tests
         /// <summary>Builds the stage UI (after TestScene.Loaded or CharacterWorld.Build) with the given number of
         /// stage buttons and progress images; the bubbles hang over anchor (default: a point at the origin). Records
         /// every scene load in Ui.Scenes and makes the Middle scene's call.</summary>
-        public static Ui Build(int stages = 5, Transform anchor = null)
+        public static Ui Build(int stages = 6, Transform anchor = null)
         {
             var ui = new Ui();
             Engine.SceneBuilder = name =>

@@ -108,6 +108,7 @@ namespace Allavex.CodingBlock
                         obj_StepChecker[x].SetActive(false);
                     }
                     idx_Phase = (int)Phase.Talk_04;
+                    loco_Player.SetDirectionInstant(Direction.Back);
                     loco_Player.transform.position = pos_Start[1].position;
                     loco_Player.transform.eulerAngles = pos_Start[1].eulerAngles;
                 }

@@ -141,6 +141,7 @@ namespace Allavex.CodingBlock
                     idx_Phase = 6;
                     loco_Player.transform.position = pos_Start[1].position;
                     loco_Player.transform.eulerAngles = pos_Start[1].eulerAngles;
+                    loco_Player.SetDirectionInstant(Direction.Right);
                     nowBlockSize = 3;
                     rootFairy.transform.localScale = Vector3.one * 3f;
                     Set_RootFairySize(3f);

@@ -2,11 +2,11 @@ namespace Allavex.CodingBlock
 {
     public enum Stage
     {
-        Stage3 = 3,
+        Stage1 = 3,
+        Stage2,
+        Stage3,
         Stage4,
         Stage5,
         Stage6,
-        Stage7,
-        Stage8,
     }
 }

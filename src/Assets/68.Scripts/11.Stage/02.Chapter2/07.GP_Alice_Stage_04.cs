@@ -112,6 +112,7 @@ namespace Allavex.CodingBlock
                 obj_StepChecker[0].SetActive(false);
                 loco_Player.transform.position = pos_Start[0].position;
                 loco_Player.transform.eulerAngles = pos_Start[0].eulerAngles;
+                loco_Player.SetDirectionInstant(Direction.Left);
                 trs_Cam.position = pos_Cam[1].position;
                 trs_Cam.eulerAngles = pos_Cam[1].eulerAngles;
                 trs_Soldier.position = pos_Soldier[0].position;

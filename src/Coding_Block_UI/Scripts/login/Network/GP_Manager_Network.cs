@@ -336,7 +336,7 @@ namespace Allavex
                 nextStage = (int)(_result + 1);
             }
 
-            GP_ProgramManager.Instance.startStageNum = (int)(_result);
+            GP_ProgramManager.Instance.startStageNum = (int)(nextStage - 1);
             string _method = string.Format("member_id={0}&content_id={1}&step={2}_{3}&result=success&current_step={4}_{5}",
                 GP_ProgramManager.Instance.user.email, GP_ProgramManager.Instance.nowContents, GP_ProgramManager.Instance.nowContents, _result, GP_ProgramManager.Instance.nowContents, nextStage);
             

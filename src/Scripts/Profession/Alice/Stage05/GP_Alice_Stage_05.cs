@@ -213,6 +213,7 @@ namespace Allavex.CodingBlock
                     //시작 위치 및 회전 값
                     loco_Player.transform.position = pos_Start[3].position;
                     loco_Player.transform.eulerAngles = pos_Start[3].eulerAngles;
+                    loco_Player.SetDirectionInstant(Direction.Back);
                 }
 
                 Set_GameStart();
