@@ -33,13 +33,7 @@ namespace CodingBlock.Example
 
             Engine.RealTime = true;
             SceneManager.SetStartScene("Lobby");
-            Engine.SceneBuilder = name =>
-            {
-                if (name == "Middle") GP_ProgramManager.Instance.Set_LoadScene("");
-                else if (name == "3D_Step1") Scenes.Step1();
-                else if (name == "Lobby") Scenes.Lobby(false).Lobby.Set_Start();
-                else Console.WriteLine($"(this example builds no objects for the scene {name})");
-            };
+            Engine.SceneBuilder = BuildScene;
             Scenes.Managers<Scenes.Persistent>();
             var lobby = Scenes.Lobby(true);
             Run(() => Playing("BGM_Lobby"), 30f);
@@ -66,6 +60,15 @@ namespace CodingBlock.Example
             return 0;
         }
 
+        /// <summary>The objects of a scene that is loaded (the kept managers stay): Middle goes on to the scene asked for.</summary>
+        public static void BuildScene(string name)
+        {
+            if (name == "Middle") GP_ProgramManager.Instance.Set_LoadScene("");
+            else if (name == "3D_Step1") Scenes.Step1();
+            else if (name == "Lobby") Scenes.Lobby(false).Lobby.Set_Start();
+            else Console.WriteLine($"(this example builds no objects for the scene {name})");
+        }
+
         /// <summary>A tried run begins behind the licence check: the user is set as a successful login leaves it.</summary>
         static void PlayStage(string stage, string program)
         {
@@ -90,6 +93,12 @@ namespace CodingBlock.Example
             Run(() => popupsSeen.Count > seen, 60f);
             Run(() => play.IsCompleted, 15f);
             Run(() => false, 1f);
+            var result = popupsSeen.Last();
+            if (result.GetComponentsInChildren<TMP_Text>().Last().text == "Main")
+            {
+                Press(result);
+                Run(() => Playing("BGM_Lobby"), 10f);
+            }
         }
 
         static bool Run(Func<bool> until, float seconds) => Engine.RunUntil(() =>

@@ -62,18 +62,21 @@ namespace CodingBlock.Example
             public GP_Manager_Network Network;
             public GP_AICreditNetwork Credit;
             public Transform View;
-            public Camera Camera;
         }
 
-        /// <summary>The Lobby scene's camera and the managers it keeps (the text table, network and credit under the
+        /// <summary>A scene's own Main Camera (not kept: each scene holds one).</summary>
+        public static Camera MainCamera()
+        {
+            var camGo = Obj("Main Camera");
+            camGo.tag = "MainCamera";
+            return camGo.AddComponent<Camera>();
+        }
+
+        /// <summary>The managers that the Lobby scene keeps (the text table, network and credit under the
         /// program manager, the popups and settings under the popup canvas), with the popup templates.</summary>
         public static T Managers<T>() where T : Persistent, new()
         {
             var p = new T();
-            var camGo = Obj("Main Camera");
-            camGo.tag = "MainCamera";
-            p.Camera = camGo.AddComponent<Camera>();
-
             var pm = Obj("ProgramManager", null, false);
             p.Program = pm.AddComponent<GP_ProgramManager>();
             p.Text = Comp<GP_Manager_SceneText>("SceneText", pm.transform);
@@ -126,10 +129,12 @@ namespace CodingBlock.Example
             public readonly Dictionary<string, Button> Buttons = new Dictionary<string, Button>();
         }
 
-        /// <summary>The lobby's own objects; with a version check it starts the lobby itself, as the scene does.</summary>
+        /// <summary>The lobby's own objects (its camera among them); with a version check it starts the lobby itself, as
+        /// the scene does.</summary>
         public static LobbyScene Lobby(bool withVersionCheck)
         {
             var l = new LobbyScene();
+            MainCamera();
             var canvas = Comp<Canvas>("LobbyCanvas").transform;
             ((RectTransform)canvas).sizeDelta = new Vector2(1920, 1080);
             l.Login = Comp<CanvasGroup>("Login", canvas);
@@ -253,7 +258,7 @@ namespace CodingBlock.Example
         /// <summary>"3D_Step1": GP_Step1 on a 1 x 4 floor, the goal on the last cell, the port panel open.</summary>
         public static void Step1()
         {
-            Obj("Main Camera").AddComponent<Camera>().tag = "MainCamera";
+            MainCamera();
             Floor(1, 4);
             Put("Destination", 0, 3);
             var hint = Obj("Hint", null, false);

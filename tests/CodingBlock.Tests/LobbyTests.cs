@@ -27,17 +27,14 @@ namespace CodingBlock.Tests
 
         static string Scene => SceneManager.GetActiveScene().name;
 
-        /// <summary>Managers with Korean texts, the Middle scene's call, and a user set as a successful login leaves it.</summary>
+        /// <summary>Managers with Korean texts, the scenes as the example builds them, and a user set as a successful login leaves it.</summary>
         void StartManagers(string scene, bool loggedIn)
         {
             TestScene.Reset(scene);
             Engine.SystemLanguage = SystemLanguage.Korean;
             p = Loaded();
             if (loggedIn) p.Program.user = new User { email = "kid@school.example", name = "Mina", memberSeq = "7" };
-            Engine.SceneBuilder = name =>
-            {
-                if (name == "Middle") GP_ProgramManager.Instance.Set_LoadScene("");
-            };
+            Engine.SceneBuilder = Program.BuildScene;
         }
 
         /// <summary>The lobby scene's objects, started as Check_Version starts it.</summary>
@@ -84,12 +81,15 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void LogOut_MakesANewUser_AndReloadsTheLobby()
+        public void LogOut_MakesANewUser_AndReloadsTheLobby_WithItsCameraAndMusic()
         {
             StartLobby(true);
             btn["LogOut"].onClick.Invoke();
             Assert.True(Engine.RunUntil(() => !lobby && Scene == "Lobby", 5f));
             Assert.True(string.IsNullOrEmpty(GP_ProgramManager.Instance.user.email));
+            Engine.Wait(1f);
+            Assert.Contains(Camera.main.GetComponents<AudioSource>(), s => s.isPlaying && s.clip.name == "BGM_Lobby");
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]

@@ -13,9 +13,11 @@ namespace CodingBlock.Tests
     /// </summary>
     public static class TestScene
     {
-        /// <summary>The Lobby's kept managers (CodingBlock.Example.Scenes builds them as the scene holds them).</summary>
+        /// <summary>The Lobby's kept managers (CodingBlock.Example.Scenes builds them as the scene holds them), and the
+        /// Main Camera of the scene that a test builds.</summary>
         public class Persistent : Scenes.Persistent
         {
+            public Camera Camera;
         }
 
         /// <summary>A fresh engine with the given active scene.</summary>
@@ -35,7 +37,12 @@ namespace CodingBlock.Tests
 
         public static Button Button(Transform parent, string name) => Scenes.Button(parent, name);
 
-        public static Persistent Managers() => Scenes.Managers<Persistent>();
+        public static Persistent Managers()
+        {
+            var p = Scenes.Managers<Persistent>();
+            p.Camera = Scenes.MainCamera();
+            return p;
+        }
 
         /// <summary>Managers built and the text table loaded (GP_ProgramManager.Start has run).</summary>
         public static Persistent Loaded()
