@@ -48,6 +48,7 @@ namespace Allavex
 
         bool isWait = true;
         bool isUpdate = false;
+        bool isDownFail = false;
 
         //테스트
         [Space(16f)]
@@ -253,6 +254,9 @@ namespace Allavex
                     }
                 }
 
+                //받지 못한 에셋이 있으면 버전 파일을 갱신하지 않음
+                if (isDownFail) yield break;
+
                 using (WWW www = new WWW("https://storage.portal.example/Asset/AssetsVersion.csv"))
                 {
                     yield return www;
@@ -277,6 +281,7 @@ namespace Allavex
                 if (www.error != null)
                 {
                     Debug.LogError(www.error);
+                    isDownFail = true;
                 }
                 else
                 {

@@ -38,6 +38,7 @@ namespace CodingBlock.Tests
         {
             Environment.SetEnvironmentVariable("CODINGBLOCK_PLATFORM", null);
             Environment.SetEnvironmentVariable("CODINGBLOCK_OFFLINE", null);
+            Environment.SetEnvironmentVariable("CODINGBLOCK_AES_KEY", null);
             platform.Dispose();
         }
 
@@ -179,10 +180,13 @@ namespace CodingBlock.Tests
             Assert.Same(sprView[0], btnView.image.sprite);
             Assert.Equal(TMP_InputField.ContentType.Password, pw.contentType);
 
-            // Only the password remembered: it is the third line.
+            // Only the password remembered: it is the third line, here under the key that the setting gives.
             TestScene.Reset();
             Loaded();
-            File.WriteAllText(Application.persistentDataPath + "/data", "False\nTrue\n" + aese.Func_AESEncrypt128("pw#2"));
+            Environment.SetEnvironmentVariable("CODINGBLOCK_AES_KEY", "0123456789abcdef");
+            string keyed = new GP_AESE().Func_AESEncrypt128("pw#2");
+            Assert.NotEqual(aese.Func_AESEncrypt128("pw#2"), keyed);
+            File.WriteAllText(Application.persistentDataPath + "/data", "False\nTrue\n" + keyed);
             BuildLobby();
             lobby.Set_Start();
             Assert.Equal("", id.text);

@@ -19,6 +19,15 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
+        public void EveryComponentLivesInAFileOfItsName_SoThatTheEngineBindsItInTheScenes()
+        {
+            var files = System.IO.Directory.GetFiles(Engine.ProjectPath, "*.cs", System.IO.SearchOption.AllDirectories)
+                .Select(System.IO.Path.GetFileNameWithoutExtension).ToHashSet();
+            var scripts = typeof(GP_ProgramManager).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(MonoBehaviour)));
+            Assert.Empty(scripts.Where(t => !files.Contains(t.Name)).Select(t => t.Name));
+        }
+
+        [Fact]
         public void PopupsOpenFromTheTemplateAndCloseOnTheirButton()
         {
             int right = 0, left = 0;

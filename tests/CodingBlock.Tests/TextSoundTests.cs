@@ -170,6 +170,12 @@ namespace CodingBlock.Tests
             p.Sound.Func_StopSound("walk");
             Assert.False(walk.isPlaying);
             Assert.True(bgm.isPlaying);
+
+            // A scene change takes the camera and its sources: stopping the music then has nothing left to stop.
+            p.Program.Set_LoadScene("Stage");
+            Engine.Step(3);
+            Assert.True(bgm == null);
+            p.Sound.Func_StopBGM();
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -197,6 +203,13 @@ namespace CodingBlock.Tests
             Assert.Equal(0.7f, fx.volume);
             Assert.False(p.Sound.Func_ClipLoadCheck("bgm_Stage"));
             Assert.True(p.Sound.Func_ClipLoadCheck("01_BUTTON"));
+
+            // The next scene's music, asked for while that fade still runs, plays on the kept source at the music volume.
+            p.Program.Set_LoadScene("Stage");
+            Engine.Step();
+            p.Sound.Set_Sound("bgm_Next", Type_Sound.BGM, true);
+            Engine.Wait(0.5f);
+            Assert.Equal(("bgm_Next", true, 0.7f), (bgm.clip.name, bgm.isPlaying, bgm.volume));
         }
 
         [Fact]

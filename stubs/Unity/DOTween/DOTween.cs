@@ -41,6 +41,14 @@ namespace DG.Tweening
             return all.Length;
         }
 
+        // The live tweens (not nested in a sequence) whose target is the given object
+        internal static int Kill(object target, bool complete)
+        {
+            Tween[] hits = live.FindAll(t => !t.killed && t.parent == null && ReferenceEquals(t.target, target)).ToArray();
+            foreach (Tween t in hits) t.Kill(complete);
+            return hits.Length;
+        }
+
         internal static void Add(Tween t)
         {
             if (!hooked)

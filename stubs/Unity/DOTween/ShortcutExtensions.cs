@@ -9,6 +9,8 @@ namespace DG.Tweening
     {
         static readonly System.Random shakeRandom = new System.Random();
 
+        public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
+
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration)
         {
             Vector3 s = default;

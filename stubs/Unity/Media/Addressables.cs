@@ -56,6 +56,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             get { return op; }
         }
 
+        public bool IsValid() => op != null;
+
         public bool IsDone
         {
             get { return op != null && op.done; }

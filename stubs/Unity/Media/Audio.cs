@@ -47,6 +47,10 @@ namespace UnityEngine
 
         public void Stop()
         {
+            if (destroyed)
+            {
+                throw new MissingReferenceException("The object of type 'AudioSource' has been destroyed but you are still trying to access it.");
+            }
             playingClip = false;
             clipTime = 0f;
             oneShotLeft = 0f;

@@ -1,4 +1,5 @@
-// Stand-in for Unity's object model: Object (with its fake null), GameObject, Component, Behaviour, MonoBehaviour.
+// Stand-in for Unity's object model: Object (with its fake null), GameObject, Component, Behaviour, MonoBehaviour, and the
+// MissingReferenceException that a destroyed object's members throw.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -241,6 +242,13 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
 
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message)
+        {
+        }
     }
 
     namespace Internal

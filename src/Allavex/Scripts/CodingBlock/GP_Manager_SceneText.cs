@@ -78,6 +78,12 @@ namespace Allavex.CodingBlock
 
                 if (handles_Xmls.IsDone)
                     Addressables.Release(handles_Xmls);
+                else
+                {
+                    // 이전 로드는 끝날 때 해제, 완료 처리는 새 로드만
+                    handles_Xmls.Completed -= Func_Xmls_Completed;
+                    handles_Xmls.Completed += _old => Addressables.Release(_old);
+                }
             }
             catch
             { }

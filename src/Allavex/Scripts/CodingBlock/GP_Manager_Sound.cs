@@ -104,6 +104,15 @@ namespace Allavex.CodingBlock
             {
                 clips.RemoveAt(i);
             }
+
+            for (int i = list_handles.Count - 1; i >= 0; i--)
+            {
+                if (list_handles[i].IsDone && !clips.Contains(list_handles[i].Result))
+                {
+                    Addressables.Release(list_handles[i]);
+                    list_handles.RemoveAt(i);
+                }
+            }
         }
 
 
@@ -155,7 +164,7 @@ namespace Allavex.CodingBlock
 
             for (int i = list_handles.Count - 1; i >= 0; i--)
             {
-                if (list_handles[i].IsDone)
+                if (list_handles[i].IsDone && list_handles[i].Status != AsyncOperationStatus.Succeeded)
                 {
                     list_handles.RemoveAt(i);
                 }
@@ -196,8 +205,11 @@ namespace Allavex.CodingBlock
                     }
 
                 }
-            } while (_findNum <= -1);
-            
+            } while (_findNum <= -1 && list_handles.Exists(h => !h.IsDone));
+
+            if (_findNum <= -1)
+                yield break;
+
             SourceGroup _source = Get_Source();
             _source.type_Sound = _type;
 
@@ -206,8 +218,9 @@ namespace Allavex.CodingBlock
                 if(source_BGM == null || source_BGM?.source==null)
                 {
                     source_BGM = _source;
-                    source_BGM.source.volume = volume_BGM;
                 }
+                source_BGM.source.DOKill();
+                source_BGM.source.volume = volume_BGM;
             }
             else if (_type == Type_Sound.Effect)
             {
@@ -321,6 +334,7 @@ namespace Allavex.CodingBlock
             {
                 StopCoroutine(list_clipWait[i]);
             }
+            list_clipWait.Clear();
 
             for (int i = sources.Count - 1; i >= 0; i--)
             {
@@ -339,7 +353,11 @@ namespace Allavex.CodingBlock
         {
             for (int i = sources.Count - 1; i >= 0; i--)
             {
-                if (sources[i].type_Sound == Type_Sound.BGM)
+                if (sources[i].source == null)
+                {
+                    sources.RemoveAt(i);
+                }
+                else if (sources[i].type_Sound == Type_Sound.BGM)
                 {
                     sources[i].source.Stop();
                 }

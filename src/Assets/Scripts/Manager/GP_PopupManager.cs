@@ -82,7 +82,7 @@ namespace Allavex.CodingBlock
 
         public void Set_NetworkBlock(bool isOn)
         {
-            if (twr_Net != null)
+            if (twr_Net != null && idx_NetBack <= (isOn ? 0 : 1))
             {
                 twr_Net.Kill(false);
             }
@@ -94,7 +94,7 @@ namespace Allavex.CodingBlock
                 if (idx_NetBack == 0)
                 {
                     group_NetworkBack.gameObject.SetActive(true);
-                    twr_Net = group_NetworkBack.DOFade(1.0f, _dur);
+                    twr_Net = group_NetworkBack.DOFade(1.0f, 0.3f - _dur);
                 }
                 idx_NetBack++;
             }

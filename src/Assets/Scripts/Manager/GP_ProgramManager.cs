@@ -89,6 +89,7 @@ namespace Allavex.CodingBlock
 
         void OnDestroy()
         {
+            SceneManager.activeSceneChanged -= Func_ActiveSceneChanged;
             packetManager?.CloseSerialPort();
         }
 

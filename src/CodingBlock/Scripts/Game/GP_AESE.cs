@@ -7,7 +7,7 @@ namespace Allavex
 {
     public class GP_AESE
     {
-        private string initPW = "YOUR_AES_KEY_16B"; //Key
+        private string initPW = System.Environment.GetEnvironmentVariable("CODINGBLOCK_AES_KEY") ?? "YOUR_AES_KEY_16B"; //Key (setting)
         private string key;
 
         public string Func_AESEncrypt128(string _plain)

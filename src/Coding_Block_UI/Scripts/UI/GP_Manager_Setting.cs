@@ -30,6 +30,7 @@ namespace Allavex
         [SerializeField] TMPro.TMP_Text txt_Version;
 
         private Tweener twr_AutoS;
+        private Tweener twr_Popup;
 
         private void Start()
         {
@@ -95,19 +96,23 @@ namespace Allavex
 
         public void Set_Popup(bool isOn)
         {
+            if (twr_Popup != null)
+            {
+                twr_Popup.Kill();
+            }
             if (isOn)
             {
                 group_Setting.alpha = 0;
                 group_Setting.interactable = false;
                 group_Setting.gameObject.SetActive(true);
 
-                group_Setting.DOFade(1, 0.3f).OnComplete(()=> { group_Setting.interactable = true; });
+                twr_Popup = group_Setting.DOFade(1, 0.3f).OnComplete(()=> { group_Setting.interactable = true; });
             }
             else
             {
                 group_Setting.alpha = 1;
                 group_Setting.interactable = false;
-                group_Setting.DOFade(0, 0.3f).OnComplete(()=> { group_Setting.gameObject.SetActive(false);});
+                twr_Popup = group_Setting.DOFade(0, 0.3f).OnComplete(()=> { group_Setting.gameObject.SetActive(false);});
             }
         }
 
@@ -117,6 +122,7 @@ namespace Allavex
             if(!PlayerPrefs.HasKey("Volume"))
             {
                 PlayerPrefs.DeleteAll();
+                hasLanguage = false;
             }            
 
             int language = PlayerPrefs.GetInt("Language");

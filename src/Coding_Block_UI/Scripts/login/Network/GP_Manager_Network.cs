@@ -338,7 +338,7 @@ namespace Allavex
 
             GP_ProgramManager.Instance.startStageNum = (int)(nextStage - 1);
             string _method = string.Format("member_id={0}&content_id={1}&step={2}_{3}&result=success&current_step={4}_{5}",
-                GP_ProgramManager.Instance.user.email, GP_ProgramManager.Instance.nowContents, GP_ProgramManager.Instance.nowContents, _result, GP_ProgramManager.Instance.nowContents, nextStage);
+                Uri.EscapeDataString(GP_ProgramManager.Instance.user.email), Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), _result, Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), nextStage);
             
             using (UnityWebRequest uwr = UnityWebRequest.PostWwwForm("https://auth.platform.example/api/v1.1/coding/progress", _method))
             {
@@ -364,7 +364,7 @@ namespace Allavex
 
         private IEnumerator Func_GetClearState(string contentsName, UnityEngine.Events.UnityAction act)
         {
-            string _method = "member_id=" + GP_ProgramManager.Instance.user.email + "&content_id=" + contentsName;
+            string _method = "member_id=" + Uri.EscapeDataString(GP_ProgramManager.Instance.user.email) + "&content_id=" + Uri.EscapeDataString(contentsName);
             Debug.Log(_method);
             GP_PopupManager.Instance.Set_NetworkBlock(true);
             using (UnityWebRequest uwr = UnityWebRequest.Get("https://auth.platform.example/api/v1.1/coding/progress?" + _method))

@@ -162,12 +162,12 @@ namespace Allavex
             else if (standardY > standardX)
             {
                 rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, rt_LoginCanv.rect.height);
-                rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, rt_LoginCanv.rect.width * standardY);
+                rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 1920 * standardY);
             }
             else
             {
                 rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, rt_LoginCanv.rect.width);
-                rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, rt_LoginCanv.rect.height * standardX);
+                rt_Background.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 1080 * standardX);
             }
         }
 
@@ -227,8 +227,9 @@ namespace Allavex
                     ipf_ID.Select();
                 }
             }
-            if (UnityEngine.InputSystem.Keyboard.current.enterKey.wasReleasedThisFrame
+            if ((UnityEngine.InputSystem.Keyboard.current.enterKey.wasReleasedThisFrame
                 || UnityEngine.InputSystem.Keyboard.current.numpadEnterKey.wasReleasedThisFrame)
+                && btn_Login.interactable && group_LoginPopup.interactable)
             {
                 btn_Login.onClick?.Invoke();
             }

@@ -53,7 +53,13 @@ namespace Allavex
             targetTXT.text = GP_Manager_SceneText.Inn.Get_Text(key, this);
 
             //텍스트 사이즈 연동
+            targetTXT.OnPreRenderText -= Func_OnPreRenderText;
             targetTXT.OnPreRenderText += Func_OnPreRenderText;
+        }
+
+        private void OnDestroy()
+        {
+            if (targetTXT != null) targetTXT.OnPreRenderText -= Func_OnPreRenderText;
         }
 
         private void Func_OnPreRenderText(TMP_TextInfo obj)

@@ -33,6 +33,7 @@ namespace Allavex
         List<Time_Action> act_Time = new List<Time_Action>();
 
         Coroutine coro_VideoEvent;
+        AsyncOperationHandle<VideoClip> handle_Video;
         int idx_Event;
 
         /// <summary>
@@ -63,7 +64,10 @@ namespace Allavex
         public void Set_VideoName(string vName)
         {
             name_Video = vName;
-            Addressables.LoadAssetAsync<VideoClip>(vName).Completed += Func_LoadCompleted;
+            var _before = handle_Video;
+            handle_Video = Addressables.LoadAssetAsync<VideoClip>(vName);
+            handle_Video.Completed += Func_LoadCompleted;
+            if (_before.IsValid()) Addressables.Release(_before);
         }
         /// <summary>
         /// 비디오 시간 이벤트 액션 호출
