@@ -507,7 +507,7 @@ namespace Allavex.CodingBlock
 
                         for (int i = 1; i < 4; i++)
                         {
-                            int fl = (int)slider_HQ.value - i;
+                            int fl = Mathf.Max((int)slider_HQ.value - i, 0);
 
 
                             Vector3 pos = path[fl].position;
@@ -516,7 +516,7 @@ namespace Allavex.CodingBlock
                             sequence_Walk.Insert(0f, anim_HQ.transform.DORotate(path[fl].eulerAngles, 0.3f));
                         }
 
-                        sequence_Walk.Insert(0f, slider_HQ.DOValue((int)slider_HQ.value - 3, 0.9f));
+                        sequence_Walk.Insert(0f, slider_HQ.DOValue(Mathf.Max((int)slider_HQ.value - 3, 0), 0.9f));
 
                         sequence_Walk.OnComplete(() =>
                         {

@@ -7,12 +7,14 @@ namespace Allavex.CodingBlock
     {
         [SerializeField] private Transform[] trs_OtherBlocks;
         [SerializeField] private Transform trs_DecoGroup;
-        
+        private Sequence seq;
+
         public void Set_Scale(bool isSizeUp)
         {
             if(trs_DecoGroup != null) trs_DecoGroup.SetParent(null);
 
-            Sequence seq = DOTween.Sequence();
+            if(seq != null) seq.Kill();
+            seq = DOTween.Sequence();
             if(isSizeUp)
             {
                 for(int i = 0; i < trs_OtherBlocks.Length; i++)

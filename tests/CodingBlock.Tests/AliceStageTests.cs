@@ -17,6 +17,7 @@ namespace CodingBlock.Tests
         readonly PlatformServer platform = new PlatformServer();
         CharacterWorld.World w;
         StageWorld.Ui ui;
+        GameObject soldierFlag;
 
         public AliceStageTests()
         {
@@ -284,7 +285,7 @@ namespace CodingBlock.Tests
         {
             Build(5, 3, V(4f, 0f));
             traps = new[] { 3, 2 }.Select(x => (GP_Trap)CharacterWorld.Put("Trap", x, 2).AddComponent<GP_Trap_WhiteFlower>()).ToArray();
-            Flag(1, 2);
+            soldierFlag = Flag(1, 2);
             hintEng = TestScene.Obj("HintEng", null, false);
             soldier = UnityEngine.Object.Instantiate(ui.Bubbles[0], ui.Bubbles[0].transform.parent); // the soldier's own bubble
             return StageWorld.Stage<GP_Alice_Stage_04>(ui, w, ("step_Start", start), ("enStage", Stage.Stage4),
@@ -302,7 +303,7 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Stage04_PaintThenTheSensorPacketWorksTheFlowers_TheSoldierLetsAlicePass()
+        public void Stage04_PaintThenTheSensorPacketWorksTheFlowers_SentBackOnce_TheSoldierLetsAlicePass()
         {
             Alice04(Step.Start, out var traps, out _, out _);
             Engine.Step();
@@ -317,6 +318,14 @@ namespace CodingBlock.Tests
             Packet(Command_Type.CT_EndStep);
             Walk(true);
             Assert.Equal((true, false), (traps[0].Get_IsWorked(), traps[1].Get_IsWorked()));
+            Walk(false);
+            Walk(false);
+
+            // Sent back by the soldier, Alice tries again (his step flag on once more) and paints the second flower.
+            Assert.True(Engine.RunUntil(() => w.Position == V(4f, 2f) && !GP_ProgramManager.Instance.IsEvent, 15f));
+            soldierFlag.SetActive(true);
+            Packet(Command_Type.CT_EndStep);
+            Walk(false);
             Walk(true);
             Walk(false);
             Assert.Equal("Talk3_0", Talk());
@@ -375,7 +384,9 @@ namespace CodingBlock.Tests
             Build(5, 3, V(0f, 0f));
             flags = new[] { Flag(0, 2), Flag(2, 2, false), Flag(4, 2, false), Flag(4, 0, false) };
             var npc = soldier = Mover(3);
-            var moves = Enumerable.Range(0, 3).Select(_ => new List_NPCMove { moveNPC = new List<GP_NPCMover> { npc } });
+            // The same soldier steps aside each time; a second one steps aside with him the last time.
+            var moves = Enumerable.Range(0, 3).Select(_ => new List_NPCMove { moveNPC = new List<GP_NPCMover> { npc } }).ToList();
+            moves[2].moveNPC.Add(Mover(1));
             cams = P(Enumerable.Range(0, 5).Select(i => V(i, 0f, 5f)).ToArray());
             var flamingo = TestScene.Obj("Flamingo", null, false).transform;
             var nextBlocks = new[] { StageWorld.Line(V(1f, 4f), V(2f, 4f)).transform, StageWorld.Line(V(3f, 4f), V(4f, 4f)).transform };
@@ -383,7 +394,7 @@ namespace CodingBlock.Tests
                 ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)), ("group_SmallTalk", StageWorld.Talks(1, 1, 1)), ("obj_Lines", Lines(4)),
                 ("pos_Cam", cams), ("pos_Start", P(V(0f, 0f), V(0f, 2f), V(2f, 2f), V(4f, 2f))), ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }),
                 ("list_StageOBJ", new List<List_StageOBJControl> { OnOff(flags[1], flags[0]), OnOff(flags[2]), OnOff(flags[3]) }),
-                ("list_NPCMoves", moves.ToList()), ("obj_HQ", TestScene.Obj("HeartQueenCastle")), ("trs_NextBlock", nextBlocks),
+                ("list_NPCMoves", moves), ("obj_HQ", TestScene.Obj("HeartQueenCastle")), ("trs_NextBlock", nextBlocks),
                 ("pos_PlayerEnd", P(V(2f, 6f))[0]), ("anim_Player", w.Anim), ("anim_HeartQueen", Comp<Animator>("HeartQueen")),
                 ("anim_Hedghog", Comp<Animator>("HedgehogModel")), ("anim_Flamingo", Comp<Animator>("FlamingoModel")), ("hedgehog", Mover(1, false)),
                 ("trs_Flamingo", flamingo), ("pos_Flamingo", P(V(2f, 3f), V(3f, 3f), V(3f, 2f))), ("trs_FlamingoAxis", TestScene.Obj("Axis").transform),
@@ -398,6 +409,16 @@ namespace CodingBlock.Tests
             Assert.Equal(ui.On[4], ui.StageImages[4].sprite);
             Assert.Equal("Talk0_0", Talk());
             StageWorld.ClosePort(ui);
+
+            // Retry, then Cancel in its popup: the stage runs on as it was.
+            ui.Retry.onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => TestScene.PopupKey() == "Desc_Restart", 8f));
+            TestScene.Press(TestScene.Popups().Last(), false);
+            var fairyAt = ui.Fairy.transform.position;
+            Engine.Wait(0.2f);
+            Assert.NotEqual(fairyAt, ui.Fairy.transform.position);
+            Assert.Null(GP_ProgramManager.Instance.info_Play);
+
             Move(2);
             Assert.Equal("Talk1_0", Talk());
             Assert.True(flags[1].activeSelf);
@@ -413,6 +434,7 @@ namespace CodingBlock.Tests
             Assert.Equal(Direction.Back, w.Character.CurrentDirection);
             Assert.True(Engine.RunUntil(() => ui.Cam.position == cams[3].position, 2f));
             Move(2);
+            Assert.Equal(V(4f, 0f), w.Position);
             Loads("Alice_Stage_06_Escape");
             Assert.Equal(1, Uploads());
             Assert.Empty(Engine.Exceptions);
@@ -455,6 +477,17 @@ namespace CodingBlock.Tests
 
         static T[] Many<T>(int n) where T : Component => Enumerable.Range(0, n).Select(i => Comp<T>(typeof(T).Name + i)).ToArray();
 
+        /// <summary>Stage 06's chase: Alice and the Queen at the given values of their sliders, the Queen's path of 8 cells.</summary>
+        (string, object)[] Chase(float aliceAt, float queenAt, out UnityEngine.UI.Slider alice, out UnityEngine.UI.Slider queen,
+            out UnityEngine.UI.Image[] hearts) => new (string, object)[]
+        {
+            ("enStage", Stage.Stage6), ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)), ("group_SmallTalk", StageWorld.Talks(1, 1)),
+            ("slider_Alice", alice = Slider(aliceAt)), ("slider_HQ", queen = Slider(queenAt)), ("group_Progress", Comp<CanvasGroup>()),
+            ("trs_NextBlock", P(Enumerable.Range(0, 10).Select(i => V(0f, i)).ToArray())), ("path", P(Enumerable.Range(0, 8).Select(i => V(0f, i - 5)).ToArray())),
+            ("anim_HQ", Comp<Animator>("HeartQueen")), ("aliceCamFlag", new[] { 6f }), ("pos_Cam", P(V(5f, 5f))), ("img_Heart", hearts = Many<UnityEngine.UI.Image>(3)),
+            ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }),
+        };
+
         [Fact]
         public void Stage06_TheQueenCatchesAliceOnce_SheEscapesToTheVideoAndTheClearPopup_RestartStartsStage01()
         {
@@ -471,15 +504,12 @@ namespace CodingBlock.Tests
             var popup = TestScene.Set(Comp<GP_ClearPopup>(), ("group_Popup", popupGroup), ("popTarget", Many<Transform>(4)),
                 ("group_Button", Comp<CanvasGroup>()), ("btn_Restart", restart), ("btn_End", quit),
                 ("obj_Titles", Enumerable.Range(0, 4).Select(i => TestScene.Obj("Title" + i, null, false)).ToArray()));
-            UnityEngine.UI.Slider alice = Slider(5f), queen = Slider(3f);
-            var hearts = Many<UnityEngine.UI.Image>(3);
             var clearCam = P(V(9f, 9f))[0];
-            StageWorld.Stage<GP_Alice_Stage_06>(ui, w, ("enStage", Stage.Stage6), ("group_Talk", StageWorld.Talks(1, 1, 1, 1, 1)),
-                ("group_SmallTalk", StageWorld.Talks(1, 1)), ("slider_Alice", alice), ("slider_HQ", queen), ("group_Progress", Comp<CanvasGroup>()),
-                ("trs_NextBlock", P(Enumerable.Range(0, 10).Select(i => V(0f, i)).ToArray())), ("path", P(Enumerable.Range(0, 8).Select(i => V(0f, i - 5)).ToArray())),
-                ("anim_HQ", Comp<Animator>("HeartQueen")), ("aliceCamFlag", new[] { 6f }), ("pos_Cam", P(V(5f, 5f))), ("img_Heart", hearts),
+            StageWorld.Stage<GP_Alice_Stage_06>(ui, w, Chase(5f, 3f, out var alice, out var queen, out var hearts).Concat(new (string, object)[]
+            {
                 ("m_Video", end), ("group_Clear", Comp<CanvasGroup>()), ("group_ClearBubble", Many<CanvasGroup>(3)), ("pos_ClearCam", clearCam),
-                ("img_WhiteBack", Comp<UnityEngine.UI.Image>()), ("popup_Clear", popup), ("cell_StartPoint", new[] { w.Blocks[(0, 0)] }));
+                ("img_WhiteBack", Comp<UnityEngine.UI.Image>()), ("popup_Clear", popup),
+            }).ToArray());
             Engine.Step();
             Assert.Equal(ui.On[5], ui.StageImages[5].sprite);
             Assert.Equal("Talk0_0", Talk());
@@ -508,6 +538,19 @@ namespace CodingBlock.Tests
             Engine.Step();
             Assert.Equal((ui.On[0], ui.Normal[5]), (ui.StageImages[0].sprite, ui.StageImages[5].sprite));
             Assert.Equal("Talk0_0", Opens());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void Stage06_CaughtNearThePathsStart_TheQueenStepsBackOnlyToIt()
+        {
+            Build(1, 3, V(0f, 0f));
+            StageWorld.Stage<GP_Alice_Stage_06>(ui, w, Chase(3f, 1f, out _, out var queen, out _));
+            Engine.Step();
+            Assert.Equal("Talk0_0", Talk());
+            StageWorld.ClosePort(ui);
+            Assert.Equal("Talk1_0", Talk());
+            Assert.True(Engine.RunUntil(() => queen.value == 0f, 2f));
             Assert.Empty(Engine.Exceptions);
         }
 

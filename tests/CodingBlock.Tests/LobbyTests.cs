@@ -106,6 +106,10 @@ namespace CodingBlock.Tests
             Keyboard.current.Release(Key.Tab);
             Engine.Step();
             Assert.True(id.isFocused);
+            Keyboard.Attach(false); // a device without a keyboard
+            Engine.Step();
+            Keyboard.Attach(true);
+            Assert.Empty(Engine.Exceptions);
 
             btn["Quit"].onClick.Invoke();
             Engine.Step();

@@ -36,6 +36,7 @@ namespace CodingBlock.Tests
             w.Managers.Program.name_Scenes = new[] { "Lobby", "Stage", "Stage2" };
             StageWorld.Stage<GP_Step1>(ui, w);
             CharacterWorld.Put("Item", 0, 1);
+            CharacterWorld.Put("Destination", 0, 1); // two goals on the way: two success popups
             CharacterWorld.Put("Destination", 0, 2);
             Engine.RealTime = true;
             Engine.Step(2);
@@ -46,7 +47,8 @@ namespace CodingBlock.Tests
             Engine.Step();
             Await(w.Character.MoveAsync(2));
             Assert.True(ui.Catch.isPlaying);
-            Assert.True(Engine.RunUntil(() => TestScene.PopupKey() == "미션 성공!", 3f));
+            Assert.True(Engine.RunUntil(() => TestScene.Popups().Length == 4, 4f)); // the two fails, then a success for each goal
+            Assert.Equal("미션 성공!", TestScene.PopupKey());
             Assert.True(ui.Success.activeSelf);
             ui.HintButton.onClick.Invoke();
             Assert.True(ui.Hint.gameObject.activeSelf);
@@ -59,9 +61,11 @@ namespace CodingBlock.Tests
             Engine.Step(3);
             TestScene.Press(Key("미션 성공!"));
             Engine.Step(3);
+            TestScene.Press(Key("미션 성공!")); // Next from the last scene of the list goes to the lobby
+            Engine.Step(3);
             TestScene.Press(Key("미션 실패!"));
             Engine.Step(3);
-            Assert.Equal(new[] { "Middle", "Stage", "Middle", "Stage2", "Middle", "Lobby" }, ui.Scenes);
+            Assert.Equal(new[] { "Middle", "Stage", "Middle", "Stage2", "Middle", "Lobby", "Middle", "Lobby" }, ui.Scenes);
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -182,8 +186,9 @@ namespace CodingBlock.Tests
             Assert.Equal(new[] { "Talk1_0", "Talk1_1" }, StageWorld.TalkThrough(ui));
             StageWorld.ClosePort(ui);
 
-            // The left turn and the camera move come before the next talk.
+            // The left turn and the camera move come before the next talk. The stage listens to each step once.
             Assert.Equal(new[] { "Talk2_0" }, StageWorld.TalkThrough(ui));
+            Assert.Single(GP_CharacterManager.Instance.StepReached.GetInvocationList());
             Assert.Equal(Direction.Back, w.Character.CurrentDirection);
             Near(cams[0].position, ui.Cam.position);
             Assert.True(flags[1].activeSelf && ui.Fairy.gameObject.activeSelf);

@@ -39,6 +39,9 @@ namespace CodingBlock.Tests
             }, () => closed++);
             Engine.Wait(0.4f);
             Assert.Equal(("Yes", true, false), (Shown(right), Open(right), Open(left)));
+            Keyboard.Attach(false); // without a keyboard the box waits for its button
+            Engine.Step(2);
+            Keyboard.Attach(true);
 
             Keyboard.current.Release(Key.Enter);
             Engine.Step();
@@ -67,6 +70,23 @@ namespace CodingBlock.Tests
             close.onClick.Invoke();
             Engine.Wait(0.4f);
             Assert.Equal((false, 2), (Open(left), closed));
+
+            // Speakers that take turns faster than a box closes: the first one's box opens again and takes Enter.
+            ui.Talk.Set_TalkText(new[]
+            {
+                new TalkItem { idx_Talker = 0, description = "Yes" },
+                new TalkItem { idx_Talker = 1, description = "No" },
+                new TalkItem { idx_Talker = 0, description = "Retry" },
+            }, () => closed++);
+            Engine.Wait(0.4f);
+            Engine.GetField<Button>(right, "btn_Next").onClick.Invoke();
+            Engine.Wait(0.1f);
+            Engine.GetField<Button>(left, "btn_Next").onClick.Invoke();
+            Engine.Wait(0.4f);
+            Assert.Equal(("Retry", true, false), (Shown(right), Open(right), Open(left)));
+            Keyboard.current.Release(Key.Enter);
+            Engine.Wait(0.4f);
+            Assert.Equal((false, 3), (Open(right), closed));
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -95,6 +115,14 @@ namespace CodingBlock.Tests
             ui.Talk.Func_StopSTB();
             Engine.Wait(20f);
             Assert.All(ui.Bubbles, b => Assert.Equal(Vector3.zero, b.transform.localScale));
+
+            // A bubble at its last line, given a shorter list, starts the new list over.
+            var text = ui.Bubbles[1].GetComponentInChildren<TMP_Text>();
+            ui.Bubbles[1].Set_Text();
+            if (text.text == "No") ui.Bubbles[1].Set_Text();
+            ui.Talk.Set_SmallBoxItem(new[] { new TalkItem { idx_Talker = 1, description = "Ok" } });
+            ui.Bubbles[1].Set_Text();
+            Assert.Equal("OK", text.text);
             Assert.Empty(Engine.Exceptions);
         }
     }

@@ -1,4 +1,5 @@
-// Stand-in for Unity's Input System keyboard (UnityEngine.InputSystem): keys the host releases for one frame.
+// Stand-in for Unity's Input System keyboard (UnityEngine.InputSystem): keys the host releases for one frame, and a
+// keyboard the host can unplug (current is then null).
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -12,7 +13,15 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard
     {
-        public static Keyboard current { get; } = new Keyboard();
+        private static readonly Keyboard plugged = new Keyboard();
+
+        public static Keyboard current { get; private set; } = plugged;
+
+        // Host call: plugs the keyboard in or out.
+        public static void Attach(bool attached)
+        {
+            current = attached ? plugged : null;
+        }
 
         public readonly KeyControl tabKey = new KeyControl();
         public readonly KeyControl enterKey = new KeyControl();
@@ -20,11 +29,12 @@ namespace UnityEngine.InputSystem
 
         static Keyboard()
         {
-            Engine.OnFrameEnd += () => current.Clear();
+            Engine.OnFrameEnd += () => plugged.Clear();
             Engine.OnReset += () =>
             {
                 s_Generation++;
-                current.Clear();
+                current = plugged;
+                plugged.Clear();
             };
         }
 

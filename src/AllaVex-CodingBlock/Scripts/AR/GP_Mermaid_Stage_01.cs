@@ -193,6 +193,7 @@ namespace Allavex.CodingBlock
 
         void Func_Phase()
         {
+            bool isSkip = false;
             switch ((Phase)idx_Phase)
             {
                 case Phase.Talk_01:
@@ -234,7 +235,7 @@ namespace Allavex.CodingBlock
                 case Phase.Talk_02:
                     m_Text.Set_TalkText(group_Talk[1].talks, () =>
                     {
-                        Set_GameStart();
+                        IsPortConnect();
                     }, Type_TalkEmotion.Default);
                     break;
                 case Phase.Turn_L_01:
@@ -269,6 +270,7 @@ namespace Allavex.CodingBlock
                     step_Start = Step.Step3;
                     Func_RootFairyOff();
                     GP_ProgramManager.Instance.IsEvent = true;
+                    isSkip = true;
                     break;
                 case Phase.Talk_04:
                     act_Detect = () =>
@@ -315,6 +317,10 @@ namespace Allavex.CodingBlock
                     break;
             }
             idx_Phase++;
+            if (isSkip)
+            {
+                Func_Phase();
+            }
         }
 
         void Set_ObjectCharAnim(int clipNum, UnityAction act)

@@ -98,7 +98,6 @@ namespace Allavex
         {
             float delay = 0f;
             if (seq_Bubble != null) seq_Bubble.Kill();
-            trs_TalkBubble.localScale = Vector3.zero;
             nowPopping = GP_Manager_SceneText.Inn.Get_Text(txt_Tutorial[bubbleNum], null);
             string[] targetTxt = nowPopping.Split('{');
             if (coro_PopText != null) StopCoroutine(coro_PopText);

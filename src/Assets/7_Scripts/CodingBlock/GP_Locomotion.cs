@@ -229,7 +229,7 @@ namespace Allavex.CodingBlock
         }
         public void Func_MoveSoundChange(string soundKey, Type_Move moveType)
         {
-            moveSounds[(int)moveType] = soundKey;
+            if(moveSounds.Length > (int)moveType) moveSounds[(int)moveType] = soundKey;
         }
         public async Task RotateAsync(Direction dirSign)
         {
@@ -261,8 +261,7 @@ namespace Allavex.CodingBlock
             _rotT = 0f;
             _state = State.Rotating;
 
-            while (_tcs != null && _tcs.Task != Task.CompletedTask)
-                await Task.Delay(500);
+            await _tcs.Task;
         }
 
         public void CheckMissionFail()

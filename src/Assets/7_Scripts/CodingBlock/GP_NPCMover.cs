@@ -84,6 +84,7 @@ namespace Allavex.CodingBlock
             }
             int i = idx_Pos;
             idx_Pos++;
+            if (seq_Move != null) seq_Move.Kill();
             Transform lastChild = pos_MovePoint[i].GetChild(pos_MovePoint[i].childCount - 1);
             trs_MoveTarget.position = lastChild.position;
             trs_MoveTarget.eulerAngles = lastChild.eulerAngles;

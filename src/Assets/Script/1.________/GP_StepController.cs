@@ -184,7 +184,8 @@ namespace Allavex.CodingBlock
         private void GoToNext()
         {
             string[] _names = GP_ProgramManager.Instance.name_Scenes;
-            GP_ProgramManager.Instance.Set_LoadScene(_names[System.Array.IndexOf(_names, SceneManager.GetActiveScene().name) + 1]);
+            int _next = System.Array.IndexOf(_names, SceneManager.GetActiveScene().name) + 1;
+            GP_ProgramManager.Instance.Set_LoadScene(_next > 0 && _next < _names.Length ? _names[_next] : "Lobby");
         }
 
         private void GoToMain()

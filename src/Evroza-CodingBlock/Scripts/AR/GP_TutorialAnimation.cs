@@ -36,7 +36,7 @@ namespace Allavex.CodingBlock
             for (int i = 0; i < images.Length; i++)
                 images[i].gameObject.SetActive(false);
 
-            StartCoroutine(TutorialRoutine());
+            animationRoutine = StartCoroutine(TutorialRoutine());
         }
 
         

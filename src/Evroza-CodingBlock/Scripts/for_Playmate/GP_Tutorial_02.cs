@@ -163,7 +163,6 @@ namespace Allavex.CodingBlock
                 seq_Bubble.Kill();
             }
 
-            trs_Bubble.localScale = Vector3.zero;
             nowPopping = GP_Manager_SceneText.Inn.Get_Text(str_Tuto[bubbleNum]);
             string[] popText = nowPopping.Split('{');
 

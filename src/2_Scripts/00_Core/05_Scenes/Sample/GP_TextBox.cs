@@ -51,6 +51,7 @@ namespace Allavex.CodingBlock
 
         private Type_TalkEmotion nowEmotion;
         private Tweener twr_Blink;
+        private Tweener twr_Close;
         private GP_TextSetter_TMP setter_Des;
         private GP_TextSetter_TMP setter_Name;
 
@@ -72,6 +73,9 @@ namespace Allavex.CodingBlock
                 setter_Name = txt_Name.GetComponent<GP_TextSetter_TMP>();
                 act_NextText = () => { Func_EnterKey(); };
             }
+
+            // 닫히는 중이던 상자는 닫기를 끝낸 뒤 다시 연다
+            if (twr_Close != null) twr_Close.Kill(true);
 
             if (!group_TalkBox.gameObject.activeInHierarchy)
             {
@@ -139,7 +143,7 @@ namespace Allavex.CodingBlock
 
         private void Func_EnterKey()
         {
-            if (Keyboard.current.enterKey.wasReleasedThisFrame || Keyboard.current.numpadEnterKey.wasReleasedThisFrame)
+            if (Keyboard.current != null && (Keyboard.current.enterKey.wasReleasedThisFrame || Keyboard.current.numpadEnterKey.wasReleasedThisFrame))
             {
                 btn_Next.onClick?.Invoke();
             }
@@ -150,7 +154,7 @@ namespace Allavex.CodingBlock
             GP_StepController.Inn.Func_RemoveUpdate(act_NextText);
             group_TalkBox.alpha = 1f;
             group_TalkBox.interactable = false;
-            group_TalkBox.DOFade(0f, 0.3f).OnComplete(()=> {
+            twr_Close = group_TalkBox.DOFade(0f, 0.3f).OnComplete(()=> {
 
                 if (twr_Blink != null) twr_Blink.Kill();
                 group_TalkBox.gameObject.SetActive(false);

@@ -382,6 +382,7 @@ namespace Allavex.CodingBlock
                 holeFader.Set_Fade(true, () =>
                 {
                     GP_ProgramManager.Instance.IsEvent = false;
+                    Func_Phase();
                 });
             });
         }

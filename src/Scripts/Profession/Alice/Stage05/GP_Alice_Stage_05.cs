@@ -276,10 +276,6 @@ namespace Allavex.CodingBlock
                         GP_ProgramManager.Instance.Set_LoadScene("Alice_Stage_05_Cricket");
                     });
                 }, false);
-
-                DOTween.KillAll();
-                //다시시작 수치
-                Set_NowStageInfo();
             });
         }
 
@@ -596,10 +592,10 @@ namespace Allavex.CodingBlock
                     //병정들 이동
                     for (int i = 0; i < list_NPCMoves[2].moveNPC.Count; i++)
                     {
-                        list_NPCMoves[2].moveNPC[i].Set_Move(() => { Func_MoveComplete();
-                            Func_Phase();
-                        });
+                        list_NPCMoves[2].moveNPC[i].Set_Move(() => { Func_MoveComplete(); });
                     }
+                    //병정들 이동 완료 체크
+                    StartCoroutine(Func_CheckMoveComplete(list_NPCMoves[2].moveNPC.Count));
                     StartCoroutine(Func_CharTurn(Direction.Right, null));
                     break;
 
@@ -672,7 +668,7 @@ namespace Allavex.CodingBlock
                         seq_Phase.Insert(start,
                             trs_NextBlock[idx].DOLocalMoveY(-1, 0.5f).OnComplete(() =>
                             {
-                                for (int j = 0; j < trs_NextBlock[idx].childCount-1; j++)
+                                for (int j = trs_NextBlock[idx].childCount - 2; j >= 0; j--)
                                 {
                                     trs_NextBlock[idx].GetChild(j).SetParent(null);
                                 }

@@ -216,6 +216,8 @@ namespace Allavex
                 Func_MatchBackground();
             }
 
+            if (UnityEngine.InputSystem.Keyboard.current == null) return;
+
             if (UnityEngine.InputSystem.Keyboard.current.tabKey.wasReleasedThisFrame)
             {
                 if (ipf_ID.isFocused == true)

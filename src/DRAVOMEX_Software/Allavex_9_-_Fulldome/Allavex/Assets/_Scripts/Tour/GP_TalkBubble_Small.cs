@@ -52,7 +52,7 @@ namespace Allavex
             }
 
             //대화 출력 초기화
-            if(idx_Talk == list_Text.Count)
+            if(idx_Talk >= list_Text.Count)
             {
                 idx_Talk = 0;
             }
