@@ -134,7 +134,7 @@ namespace CodingBlock.Tests
         }
 
         [Fact]
-        public void Login_EmptyFieldWrongPasswordAndNoInternet_ShowTheirPopups()
+        public void Login_EmptyFieldWrongPasswordNoInternetAndNoServer_ShowTheirPopups()
         {
             BuildLobby();
             lobby.Set_Start();
@@ -157,6 +157,9 @@ namespace CodingBlock.Tests
             Try("alice@example.com", "alice1234", "NoInternet");
             Assert.Equal(2, asked);
             Assert.Equal(asked, platform.Requests.Length);
+            Environment.SetEnvironmentVariable("CODINGBLOCK_OFFLINE", null);
+            platform.Stop();
+            Try("alice@example.com", "alice1234", "errortryagain");
             Assert.True(login.gameObject.activeSelf);
         }
 

@@ -96,6 +96,7 @@ namespace Allavex
                     else
                     {
                         GP_PopupManager.Instance.Set_NetworkBlock(false);
+                        GP_PopupManager.Instance.ConfirmPopupShow("errortryagain", "", "Ok", null, null, true);
                     }
                 }
                 else
