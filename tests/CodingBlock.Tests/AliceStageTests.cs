@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Job 14: the Alice stages (01, 02, 04, 05, 06) played from their start to the next scene, as the blocks would
+    /// <summary>The Alice stages (01, 02, 04, 05, 06) played from their start to the next scene, as the blocks would
     /// move the child; the clear uploads go to the platform stand-in.</summary>
     public class AliceStageTests : IDisposable
     {

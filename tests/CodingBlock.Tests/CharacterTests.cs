@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Job 13: the character on the grid (GP_Locomotion, GP_CharacterManager, sensors) and its helpers.</summary>
+    /// <summary>The character on the grid (GP_Locomotion, GP_CharacterManager, sensors) and its helpers.</summary>
     public class CharacterTests
     {
         static void Await(Task t) => Assert.True(Engine.RunUntil(() => t.IsCompleted, 20f));

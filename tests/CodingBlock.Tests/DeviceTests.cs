@@ -14,7 +14,7 @@ using BlockDevice = device::Allavex.CodingBlock.Device.BlockDevice;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Jobs 11 and 12: the port panel and the block protocol, against the device stand-in on a pseudo-terminal.</summary>
+    /// <summary>The port panel and the block protocol, against the device stand-in on a pseudo-terminal.</summary>
     public class DeviceTests
     {
         /// <summary>Plays a program on the device while the frame loop runs; returns the answers.</summary>

@@ -16,7 +16,7 @@ using static CodingBlock.Tests.TestScene;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>The lobby (job 7) and starting a content (job 8).</summary>
+    /// <summary>The lobby and starting a content.</summary>
     public class LobbyTests
     {
         GP_Manager_Lobby lobby;

@@ -14,7 +14,7 @@ using static CodingBlock.Tests.TestScene;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>The online platform: version check (job 5), login (job 6), user info (job 9), progress (job 10).</summary>
+    /// <summary>The online platform: version check, login, user info, progress.</summary>
     public class PlatformTests : IDisposable
     {
         readonly PlatformServer platform = new PlatformServer();

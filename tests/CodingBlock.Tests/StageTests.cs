@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Job 14: GP_Step1, GP_Stage_Sample, GP_Tutorial_2Final and GP_Mermaid_Stage_01 played as the blocks would.</summary>
+    /// <summary>GP_Step1, GP_Stage_Sample, GP_Tutorial_2Final and GP_Mermaid_Stage_01 played as the blocks would.</summary>
     public class StageTests
     {
         static void Await(Task t) => Assert.True(Engine.RunUntil(() => t.IsCompleted, 20f));

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Job 15: the talk boxes (GP_Manager_TalkBox, GP_TextBox) and the small bubbles (GP_TalkBubble_Small).</summary>
+    /// <summary>The talk boxes (GP_Manager_TalkBox, GP_TextBox) and the small bubbles (GP_TalkBubble_Small).</summary>
     public class TalkBoxTests
     {
         static StageWorld.Ui Scene()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>Start-up, texts, the settings popup, sounds and video (jobs 1, 2, 3, 4, 18).</summary>
+    /// <summary>Start-up, texts, the settings popup, sounds and video.</summary>
     public class TextSoundTests
     {
         [Fact]

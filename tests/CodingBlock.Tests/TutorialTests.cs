@@ -10,7 +10,7 @@ using static CodingBlock.Tests.TestScene;
 
 namespace CodingBlock.Tests
 {
-    /// <summary>The tutorials (job 16).</summary>
+    /// <summary>The tutorials.</summary>
     public class TutorialTests
     {
         Persistent p;
