@@ -37,7 +37,7 @@ namespace Allavex
         {
             public string target_Name;
             public string target_Version;
-            public string donwURL;
+            public string downURL;
             public string savePath;
         }
 
@@ -229,7 +229,7 @@ namespace Allavex
                         _version_Info.target_Name = _data["assetName"].ToString();
                         _version_Info.target_Version = _data["version"].ToString();
                         _version_Info.savePath = _data["assetSaveUrl"].ToString();
-                        _version_Info.donwURL = _data["assetFileUrl"].ToString();
+                        _version_Info.downURL = _data["assetFileUrl"].ToString();
                         v_Info.Add(_version_Info);
                     }
                 }
@@ -245,12 +245,12 @@ namespace Allavex
                     {
                         if (v_Info[i].target_Version != a_VersionTXTs[i])
                         {
-                            yield return StartCoroutine(Download_Assets(v_Info[i].donwURL, Application.streamingAssetsPath + v_Info[i].savePath));
+                            yield return StartCoroutine(Download_Assets(v_Info[i].downURL, Application.streamingAssetsPath + v_Info[i].savePath));
                         }
                     }
                     else
                     {
-                        yield return StartCoroutine(Download_Assets(v_Info[i].donwURL, Application.streamingAssetsPath + v_Info[i].savePath));
+                        yield return StartCoroutine(Download_Assets(v_Info[i].downURL, Application.streamingAssetsPath + v_Info[i].savePath));
                     }
                 }
 

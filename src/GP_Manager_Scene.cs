@@ -23,7 +23,7 @@ namespace Allavex
             act_Update += _act;
         }
 
-        public void Func_Update(UnityAction _act)
+        public void Func_RemoveUpdate(UnityAction _act)
         {
             act_Update -= _act;
         }

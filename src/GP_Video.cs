@@ -92,10 +92,10 @@ namespace Allavex
         private void OnEnable()
         {
             idx_Event = 0;
-            RenderTexture cashRender = RenderTexture.active;
+            RenderTexture cacheRender = RenderTexture.active;
             RenderTexture.active = vp.targetTexture;
             GL.Clear(true, true, Color.clear);
-            RenderTexture.active = cashRender;
+            RenderTexture.active = cacheRender;
 
             if(!string.IsNullOrEmpty(name_Video))
             {

@@ -217,7 +217,7 @@ namespace Allavex.CodingBlock
             Func_Phase();
         }
 
-        protected override void Func_AleadyConnected()
+        protected override void Func_AlreadyConnected()
         {
             StartCoroutine(Func_PhaseWait(1));
         }
@@ -467,9 +467,9 @@ namespace Allavex.CodingBlock
             for (int i = 0; i < obj_Lines[rootNum].transform.childCount - 1; i++)
             {
                 trails[i].transform.position = obj_Lines[rootNum].transform.GetChild(i).position;
-                var _temp = (trails[i].transform.position - obj_Lines[rootNum].transform.GetChild(i + 1).position).normalized;
-                var _tempSpeed = -(nowBlockSize / primBlockSize);
-                trails[i].transform.position = obj_Lines[rootNum].transform.GetChild(i).position + new Vector3(_temp.x * _tempSpeed, 0, _temp.z * _tempSpeed);
+                var _dir = (trails[i].transform.position - obj_Lines[rootNum].transform.GetChild(i + 1).position).normalized;
+                var _offset = -(nowBlockSize / primBlockSize);
+                trails[i].transform.position = obj_Lines[rootNum].transform.GetChild(i).position + new Vector3(_dir.x * _offset, 0, _dir.z * _offset);
                 trails[i].gameObject.SetActive(true);
             }
 
@@ -488,14 +488,14 @@ namespace Allavex.CodingBlock
                 {
                     int _tempIdx = i - 1;
                     var _distance = Vector3.Distance(_tempPos[_tempIdx], _tempPos[i]);
-                    var _new = 0.25f * _distance * _ratio;
-                    var _temp = _new + _tempTime;
+                    var _moveTime = 0.25f * _distance * _ratio;
+                    var _endTime = _moveTime + _tempTime;
                     seq_Fairy.InsertCallback(0, () =>
                     {
                         trails[_tempIdx].Clear();
                     });
-                    seq_Fairy.Insert(_tempTime, trails[_tempIdx].transform.DOMove(_tempPos[_tempIdx + 1], _new).SetEase(Ease.Linear));
-                    _tempTime = _temp;
+                    seq_Fairy.Insert(_tempTime, trails[_tempIdx].transform.DOMove(_tempPos[_tempIdx + 1], _moveTime).SetEase(Ease.Linear));
+                    _tempTime = _endTime;
                 }
             }
             seq_Fairy.SetLoops(-1).AppendInterval(_tempTime);

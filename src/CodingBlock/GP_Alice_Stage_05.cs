@@ -308,7 +308,7 @@ namespace Allavex.CodingBlock
             Func_Phase();
         }
 
-        protected override void Func_AleadyConnected()
+        protected override void Func_AlreadyConnected()
         {
             StartCoroutine(Func_PhaseWait(1.0f));
         }

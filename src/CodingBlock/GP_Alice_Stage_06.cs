@@ -238,7 +238,7 @@ namespace Allavex.CodingBlock
 
         #region PhaseCoroutine
 
-        protected override void Func_AleadyConnected()
+        protected override void Func_AlreadyConnected()
         {
             StartCoroutine(Func_PhaseWait(1f));
         }
@@ -279,7 +279,7 @@ namespace Allavex.CodingBlock
                     Set_RootFairy();
                     Func_CheckSTBSeq();
                     loco_Player.Set_MoveType(Type_Move.Run);
-                    Set_Progress(true);
+                    Set_ProgressVisible(true);
                     GP_ProgramManager.Instance.IsEvent = false;
                     coro_HQWalk = StartCoroutine(Func_WalkHQ(true));
                     break;
@@ -292,7 +292,7 @@ namespace Allavex.CodingBlock
                         m_Text.Func_StopSTB();
                         if(coro_MoveSign != null)
                             StopCoroutine(coro_MoveSign);
-                        Set_Progress(false);
+                        Set_ProgressVisible(false);
                         m_Text.Set_TalkText(group_Talk[4].talks, ()=>
                         {
                             holeFader.Set_Fade(false, Func_Phase);
@@ -405,7 +405,7 @@ namespace Allavex.CodingBlock
         }
 
 
-        private void Set_Progress(bool isOn)
+        private void Set_ProgressVisible(bool isOn)
         {
             if (isOn)
             {
@@ -443,22 +443,22 @@ namespace Allavex.CodingBlock
             {
                 if (slider_HQ.value < path.Length - 1)
                 {
-                    int fl = (int)slider_HQ.value + 1;
+                    int nextPoint = (int)slider_HQ.value + 1;
                     Sequence sequence_Walk = DOTween.Sequence();
 
                     anim_HQ.SetTrigger("Walk");
 
-                    if (anim_HQ.transform.eulerAngles == path[fl].eulerAngles)
+                    if (anim_HQ.transform.eulerAngles == path[nextPoint].eulerAngles)
                     {
                         GP_Manager_Sound.Inn.Set_Sound("05_Alice_footstep_walking", Type_Sound.Effects, true);
-                        Vector3 pos = path[fl].position;
+                        Vector3 pos = path[nextPoint].position;
                         pos.y = anim_HQ.transform.position.y;
                         sequence_Walk.Insert(0f, anim_HQ.transform.DOMove(pos, 2f));
-                        sequence_Walk.Insert(0f, slider_HQ.DOValue(fl, 2f));
+                        sequence_Walk.Insert(0f, slider_HQ.DOValue(nextPoint, 2f));
                     }
                     else
                     {
-                        sequence_Walk.Insert(0f, anim_HQ.transform.DORotate(path[fl].eulerAngles, 2f));
+                        sequence_Walk.Insert(0f, anim_HQ.transform.DORotate(path[nextPoint].eulerAngles, 2f));
                     }
 
                     sequence_Walk.OnComplete(() =>
@@ -507,13 +507,13 @@ namespace Allavex.CodingBlock
 
                         for (int i = 1; i < 4; i++)
                         {
-                            int fl = Mathf.Max((int)slider_HQ.value - i, 0);
+                            int backPoint = Mathf.Max((int)slider_HQ.value - i, 0);
 
 
-                            Vector3 pos = path[fl].position;
+                            Vector3 pos = path[backPoint].position;
                             pos.y = anim_HQ.transform.position.y;
                             sequence_Walk.Insert(0f, anim_HQ.transform.DOMove(pos, 0.3f));
-                            sequence_Walk.Insert(0f, anim_HQ.transform.DORotate(path[fl].eulerAngles, 0.3f));
+                            sequence_Walk.Insert(0f, anim_HQ.transform.DORotate(path[backPoint].eulerAngles, 0.3f));
                         }
 
                         sequence_Walk.Insert(0f, slider_HQ.DOValue(Mathf.Max((int)slider_HQ.value - 3, 0), 0.9f));
@@ -557,17 +557,17 @@ namespace Allavex.CodingBlock
 
             seq_Fairy = DOTween.Sequence();
 
-            Vector3[] vector3s = new Vector3[list_Trs.Count];
+            Vector3[] _path = new Vector3[list_Trs.Count];
 
             float duration = 0f;
             for (int i = 0; i < list_Trs.Count; i++)
             {
-                vector3s[i] = list_Trs[i].position;
-                vector3s[i].y += 1.2f;
+                _path[i] = list_Trs[i].position;
+                _path[i].y += 1.2f;
                 float dis = 0f;
                 if(i > 0)
                 {
-                    dis = Vector3.Distance(vector3s[i - 1], vector3s[i]);
+                    dis = Vector3.Distance(_path[i - 1], _path[i]);
                 }
                 duration += 0.25f * dis;
             }
@@ -580,7 +580,7 @@ namespace Allavex.CodingBlock
             {
                 rootFairy.Clear();
             });
-            seq_Fairy.Insert(0f, rootFairy.transform.DOPath(vector3s, duration, PathType.Linear, PathMode.Full3D).SetEase(Ease.Linear));
+            seq_Fairy.Insert(0f, rootFairy.transform.DOPath(_path, duration, PathType.Linear, PathMode.Full3D).SetEase(Ease.Linear));
             seq_Fairy.SetLoops(-1).AppendInterval(duration);
         }
 

@@ -399,21 +399,21 @@ namespace Allavex.CodingBlock
         public void Set_ScaleFactor(float scale)
         {
             _scale = scale;
-            Vector3 temp = trs_ForwardChecker.localPosition;
-            temp.z = size_Cell * scale;
-            trs_ForwardChecker.localPosition = temp;
+            Vector3 checkerPos = trs_ForwardChecker.localPosition;
+            checkerPos.z = size_Cell * scale;
+            trs_ForwardChecker.localPosition = checkerPos;
 
-            Vector3 temp1 = trs_ItemPos.position;
-            temp1.y = trs_HeadTop.position.y + effectDist;
-            trs_ItemPos.position = temp1;
+            Vector3 itemPos = trs_ItemPos.position;
+            itemPos.y = trs_HeadTop.position.y + effectDist;
+            trs_ItemPos.position = itemPos;
 
-            Vector3 temp2 = anim.transform.parent.localPosition;
+            Vector3 modelParentPos = anim.transform.parent.localPosition;
             if (scale == 1f)
-                temp2.y = sinker.Get_SinkLevel();
+                modelParentPos.y = sinker.Get_SinkLevel();
             else
-                temp2.y = sinker.Get_SinkLevel() - 0.3f;
+                modelParentPos.y = sinker.Get_SinkLevel() - 0.3f;
                 
-            anim.transform.parent.localPosition = temp2;
+            anim.transform.parent.localPosition = modelParentPos;
         }
         public void Set_StartCell(Transform target)
         {

@@ -170,7 +170,7 @@ namespace Allavex.CodingBlock
             Func_Phase();
         }
 
-        protected override void Func_AleadyConnected()
+        protected override void Func_AlreadyConnected()
         {
             Func_Phase();
         }

@@ -51,13 +51,13 @@ namespace Allavex.CodingBlock
             for (int j = 0; j < pos_MovePoint[i].childCount - 1; j++)
             {
                 int temp = j;
-                Vector3 distanceStart = pos_MovePoint[i].GetChild(temp).position;
-                Vector3 distanceEnd = pos_MovePoint[i].GetChild(temp + 1).position;
-                float distance = Vector3.Distance(distanceStart, distanceEnd);
+                Vector3 pointStart = pos_MovePoint[i].GetChild(temp).position;
+                Vector3 pointEnd = pos_MovePoint[i].GetChild(temp + 1).position;
+                float distance = Vector3.Distance(pointStart, pointEnd);
                 float insertTime = duration;
                 float moveTime = distance * time_MOB;
 
-                Tween t1 = trs_MoveTarget.DOMove(distanceEnd, moveTime);
+                Tween t1 = trs_MoveTarget.DOMove(pointEnd, moveTime);
                 if (isLinear)
                     t1.SetEase(Ease.Linear);
                 seq_Move.Insert(insertTime, t1);

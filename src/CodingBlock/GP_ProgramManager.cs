@@ -93,20 +93,20 @@ namespace Allavex.CodingBlock
             packetManager?.CloseSerialPort();
         }
 
-        private void Func_ActionChecker(UnityAction _targer, out UnityAction _checked)
+        private void Func_ActionChecker(UnityAction _target, out UnityAction _checked)
         {
-            var _act = _targer?.GetInvocationList();
+            var _act = _target?.GetInvocationList();
             if (_act != null)
             {
                 for (int i = _act.Length - 1; i >= 0; i--)
                 {
                     if (_act[i] == null)
                     {
-                        _targer -= (UnityAction)_act[i];
+                        _target -= (UnityAction)_act[i];
                     }
                 }
             }
-            _checked = _targer;
+            _checked = _target;
         }
 
 

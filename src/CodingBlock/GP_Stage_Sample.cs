@@ -127,7 +127,7 @@ namespace Allavex.CodingBlock
 
         #region 연출 시퀀스 재생 함수
 
-        protected override void Func_AleadyConnected()
+        protected override void Func_AlreadyConnected()
         {
             // 포트 연결 후 유니티 진입했을 때
 

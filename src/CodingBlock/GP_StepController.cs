@@ -129,7 +129,7 @@ namespace Allavex.CodingBlock
             }
             else
             {
-                Func_AleadyConnected();
+                Func_AlreadyConnected();
             }
         }
 
@@ -202,7 +202,7 @@ namespace Allavex.CodingBlock
         /// <summary>
         /// 포트가 이미 연결 돼있을 때
         /// </summary>
-        protected virtual void Func_AleadyConnected()
+        protected virtual void Func_AlreadyConnected()
         {
 
         }

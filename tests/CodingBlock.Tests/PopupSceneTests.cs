@@ -165,7 +165,7 @@ namespace CodingBlock.Tests
             Engine.Step(3);
             step.Func_RemoveUpdate(Up);
             step.Func_RemoveFixedUpdate(Fixed);
-            sceneHooks.Func_Update(Fixed);
+            sceneHooks.Func_RemoveUpdate(Fixed);
             Engine.Step(3);
             Assert.Equal((3, 6), (updates, fixedUpdates));
 
