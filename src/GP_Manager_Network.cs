@@ -334,10 +334,10 @@ namespace Allavex
 
             if (_result < 6)
             {
-                nextStage = (int)(_result + 1);
+                nextStage = _result + 1;
             }
 
-            GP_ProgramManager.Instance.startStageNum = (int)(nextStage - 1);
+            GP_ProgramManager.Instance.startStageNum = nextStage - 1;
             string _method = string.Format("member_id={0}&content_id={1}&step={2}_{3}&result=success&current_step={4}_{5}",
                 Uri.EscapeDataString(GP_ProgramManager.Instance.user.email), Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), _result, Uri.EscapeDataString(GP_ProgramManager.Instance.nowContents), nextStage);
             

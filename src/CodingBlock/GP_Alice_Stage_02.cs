@@ -121,7 +121,7 @@ namespace Allavex.CodingBlock
                 if (step_Start == Step.Step2)
                 {
                     obj_StepChecker[0].SetActive(false);
-                    idx_Phase = 3;
+                    idx_Phase = (int)Phase.GoAlice_01;
                     loco_Player.transform.position = pos_Start[0].position;
                     loco_Player.transform.eulerAngles = pos_Start[0].eulerAngles;
                     loco_Player.Set_StartCell(cell_StartPoint[1]);
@@ -138,7 +138,7 @@ namespace Allavex.CodingBlock
                     {
                         obj_StepChecker[i].SetActive(false);
                     }
-                    idx_Phase = 6;
+                    idx_Phase = (int)Phase.GoAlice_02;
                     loco_Player.transform.position = pos_Start[1].position;
                     loco_Player.transform.eulerAngles = pos_Start[1].eulerAngles;
                     loco_Player.SetDirectionInstant(Direction.Right);
@@ -480,7 +480,7 @@ namespace Allavex.CodingBlock
             seq_Fairy = DOTween.Sequence();
             var _tempPos = new Vector3[obj_Lines[rootNum].transform.childCount];
             float _tempTime = 0;
-            float _ratio = (float)primBlockSize / nowBlockSize;
+            float _ratio = primBlockSize / nowBlockSize;
             for (int i = 0; i < obj_Lines[rootNum].transform.childCount; i++)
             {
                 _tempPos[i] = obj_Lines[rootNum].transform.GetChild(i).position;

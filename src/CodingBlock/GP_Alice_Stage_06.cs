@@ -265,8 +265,7 @@ namespace Allavex.CodingBlock
 
         private void Func_Phase()
         {
-            Phase phase = (Phase)idx_Phase;
-            switch (phase)
+            switch ((Phase)idx_Phase)
             {
                 case Phase.Talk_01:
                     m_Text.Set_TalkText(group_Talk[0].talks, () =>

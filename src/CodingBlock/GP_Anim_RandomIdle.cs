@@ -20,9 +20,7 @@ namespace Allavex.CodingBlock
         /// </summary>
         public void Func_RandomIdle()
         {
-            var manager = GP_ProgramManager.Instance;
-            var check = manager.IsWaitSignal && isPlayer;
-            if (check) return;
+            if (GP_ProgramManager.Instance.IsWaitSignal && isPlayer) return;
 
             if (Random.Range(0, 100) < probability)
             {

@@ -19,8 +19,7 @@ namespace Allavex.CodingBlock
             {
                 for(int i = 0; i < trs_OtherBlocks.Length; i++)
                 {
-                    int temp = i;
-                    seq.Insert(0, trs_OtherBlocks[temp].DOScale(Vector3.zero, 0.3f).SetEase(Ease.InBack));
+                    seq.Insert(0, trs_OtherBlocks[i].DOScale(Vector3.zero, 0.3f).SetEase(Ease.InBack));
                 }
 
                 seq.Insert(0, transform.DOScale(new Vector3(3.2f, 3f, 3.25f), 0.3f));
@@ -31,9 +30,8 @@ namespace Allavex.CodingBlock
             {
                 for(int i = 0; i < trs_OtherBlocks.Length; i++)
                 {
-                    int temp = i;
-                    trs_OtherBlocks[temp].gameObject.SetActive(true);
-                    seq.Insert(0, trs_OtherBlocks[temp].DOScale(Vector3.one, 0.3f).SetEase(Ease.OutBack));
+                    trs_OtherBlocks[i].gameObject.SetActive(true);
+                    seq.Insert(0, trs_OtherBlocks[i].DOScale(Vector3.one, 0.3f).SetEase(Ease.OutBack));
                 }
 
                 seq.Insert(0, transform.DOScale(Vector3.one, 0.3f));

@@ -99,13 +99,12 @@ namespace Allavex.CodingBlock
 
             handles_Xmls = Addressables.LoadAssetsAsync<TextAsset>(
                     _set,
-                    addressable =>
+                    _xml =>
                     {
                         // 이 작업이 완료되면 Action<T>로 실행
                             // T는 Addressable에서 로드된 에셋 
                             //여기선 TextAsset이 된다.
                             // 한 작업이 완료될 때마다 실행됩니다.
-                            TextAsset _xml = addressable; 
 
                         XmlDocument _doc = new XmlDocument();
                         using (StringReader reader = new StringReader(_xml.text))

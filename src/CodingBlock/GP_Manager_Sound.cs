@@ -134,8 +134,7 @@ namespace Allavex.CodingBlock
                 Func_LoadClipSet(_clipName);
             }
 
-            Coroutine _wait = StartCoroutine(Func_WaitClipLoad(_clipName, _isLoop, _type));
-            list_clipWait.Add(_wait);
+            list_clipWait.Add(StartCoroutine(Func_WaitClipLoad(_clipName, _isLoop, _type)));
         }
 
         public void Set_ClipLoadOnly(string _clipName)
@@ -155,12 +154,10 @@ namespace Allavex.CodingBlock
             }
         }
 
-        public void Func_LoadClipSet(string _setName)
+        public void Func_LoadClipSet(string _clipName)
         {
 
-            string _key = _setName;
-
-            clipNames.Add(_key);
+            clipNames.Add(_clipName);
 
             for (int i = list_handles.Count - 1; i >= 0; i--)
             {
@@ -170,7 +167,7 @@ namespace Allavex.CodingBlock
                 }
             }
 
-            AsyncOperationHandle<AudioClip> handle = Addressables.LoadAssetAsync<AudioClip>(_key);
+            AsyncOperationHandle<AudioClip> handle = Addressables.LoadAssetAsync<AudioClip>(_clipName);
 
             handle.Completed += Handle_Completed;
             list_handles.Add(handle);
@@ -398,14 +395,13 @@ namespace Allavex.CodingBlock
             act_loadsComplete = _completeAct;
             group_LoadHandle = Addressables.LoadAssetsAsync<AudioClip>(
                     _set,
-                    addressable =>
+                    _clip =>
                     {
 
                             // 이 작업이 완료되면 Action<T>로 실행
                             // T는 Addressable에서 로드된 에셋 
 
                             // 한 작업이 완료될 때마다 실행됩니다.
-                            AudioClip _clip = addressable;
                         clips.Add(_clip);
                         }, Addressables.MergeMode.Union
                );

@@ -68,13 +68,13 @@ namespace Allavex.CodingBlock
             Vector3 pv_Start, pv_End;
             if(Random.Range(0, 2) == 0)
             {
-                pv_Start = new Vector3((0f) + margine.x, Random.Range(0, Screen.height), distance);
-                pv_End = new Vector3((Screen.width) + margine.x, Random.Range(0, Screen.height), distance);
+                pv_Start = new Vector3(0f + margine.x, Random.Range(0, Screen.height), distance);
+                pv_End = new Vector3(Screen.width + margine.x, Random.Range(0, Screen.height), distance);
             }
             else
             {
-                pv_End = new Vector3((0f) + margine.x, Random.Range(0, Screen.height), distance);
-                pv_Start = new Vector3((Screen.width) + margine.x, Random.Range(0, Screen.height), distance);
+                pv_End = new Vector3(0f + margine.x, Random.Range(0, Screen.height), distance);
+                pv_Start = new Vector3(Screen.width + margine.x, Random.Range(0, Screen.height), distance);
             }
 
             float flt_Speed = Random.Range(speed.min, speed.max);

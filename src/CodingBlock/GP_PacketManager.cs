@@ -15,7 +15,7 @@ namespace Allavex.CodingBlock
         SynchronizationContext unityContext;
         CancellationTokenSource timeout = null;
         GP_CharacterManager character;
-        readonly byte command = 2;
+        readonly byte command = (byte)Command_Type.CT_EvtAck;
 
         private List<byte> rxBuffer = new List<byte>();
         public GP_PacketManager(SerialPort port)
@@ -187,7 +187,7 @@ namespace Allavex.CodingBlock
                 {
                     seq, (byte)Command_Type.CT_LedControl, 0x00, 0x00, 0x00
                 };
-                SendPacket(command, seq, _payload, (int)(500));
+                SendPacket(command, seq, _payload, 500);
             }
             catch (Exception e)
             {

@@ -78,7 +78,7 @@ namespace Allavex.CodingBlock
         {
             GP_PopupManager.Instance.Set_NetworkBlock(true);
             GP_AICreditNetwork.Inn.Func_CreditCheck(() => {
-                txt_Credit.text = GP_AICreditNetwork.Inn.Func_GetMyCreditInfo()[1].ToString();
+                txt_Credit.text = GP_AICreditNetwork.Inn.Func_GetMyCreditInfo()[1];
                 GP_PopupManager.Instance.Set_NetworkBlock(false);
 
                 act?.Invoke();

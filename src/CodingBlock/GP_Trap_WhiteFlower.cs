@@ -21,8 +21,7 @@ namespace Allavex.CodingBlock
             Sequence seq = DOTween.Sequence();
             for(int i = 0; i < obj_OffTarget.Length; i++)
             {
-                int temp = i;
-                seq.Insert(0, obj_OffTarget[temp].transform.DOScale(Vector3.zero, 0.3f));
+                seq.Insert(0, obj_OffTarget[i].transform.DOScale(Vector3.zero, 0.3f));
             }
 
             seq.InsertCallback(0, () => {
@@ -35,8 +34,7 @@ namespace Allavex.CodingBlock
 
             for(int i = 0; i < obj_OnTarget.Length; i++)
             {
-                int temp = i;
-                seq.Insert(0, obj_OnTarget[temp].transform.DOScale(new Vector3(0.2f, 0.2f, 0.2f), 0.3f));
+                seq.Insert(0, obj_OnTarget[i].transform.DOScale(new Vector3(0.2f, 0.2f, 0.2f), 0.3f));
             }
 
             seq.OnComplete(() => {
